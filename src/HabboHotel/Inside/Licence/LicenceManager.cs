@@ -26,7 +26,7 @@ namespace DuckEmulator.HabboHotel.Inside.Licence
             Console.WriteLine("   Connecting to Licence-Server..");
             try
             {
-                Server.Connect(new IPEndPoint(IPAddress.Parse("203.0.113.10"), 1000));
+                Server.Connect(new IPEndPoint(IPAddress.Parse(DuckEnvironment.ConfigManager.KeyVals["licence.ip"]), int.Parse(DuckEnvironment.ConfigManager.KeyVals["licence.port"])));
             }
             catch
             {

@@ -102,7 +102,6 @@ namespace DuckEmulator.HabboHotel.Inside.NET
             if (Accepted && ValidConnection(Sock))
             {
                 int fRandId = GenerateId();
-                Sock = new Socket(Sock.DuplicateAndClose(Process.GetCurrentProcess().Id));
 
                 RemoveConnection Remote = new RemoveConnection(fRandId, Sock);
                 RemoteConnections.Add(fRandId, Remote);

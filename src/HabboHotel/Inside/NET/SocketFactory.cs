@@ -25,7 +25,7 @@ namespace DuckEmulator.HabboHotel.Inside.NET
 
 
         /// <summary>
-        /// Validates if a socket should be connected, based on the buffer sizes and protocols.
+        /// Validates if a socket should be connected, based on its protocols.
         /// </summary>
         /// <param name="Sock">The socket to evaluate.</param>
         private bool CheckConnection(Socket Sock)
@@ -33,12 +33,6 @@ namespace DuckEmulator.HabboHotel.Inside.NET
             if (Sock == null)
                 return false;
 
-            // A socket is refused only when both buffer sizes differ from 8192. Any socket that
-            // passes this check is accepted.
-            if (Sock.ReceiveBufferSize != 8192 && Sock.SendBufferSize != 8192)
-            {
-                return false;
-            }
             if (Sock.Connected && Sock.ProtocolType == ProtocolType.Tcp && Sock.SocketType == SocketType.Stream)
             {
                 return true;
@@ -73,9 +67,6 @@ namespace DuckEmulator.HabboHotel.Inside.NET
             // Every accepted connection takes the next id. The uint counter wraps to 0 after
             // 4294967295.
             uint p = Pointer++;
-            // DuplicateAndClose closes the accepted socket. From here Sock refers to the duplicate
-            // built for this process.
-            Sock = new Socket(Sock.DuplicateAndClose(Process.GetCurrentProcess().Id));
             DuckEnvironment.WriteLine("Accepted Connection: " + Sock.RemoteEndPoint, ConsoleColor.DarkGreen);
             Sockets.Add(p, new SocketConnection(p, Sock));
             Sockets[p].Start();

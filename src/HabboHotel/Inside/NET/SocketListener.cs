@@ -133,23 +133,12 @@ namespace DuckEmulator.HabboHotel.Inside.NET
         }
 
         /// <summary>
-        /// Each failed socket option, a blocked address, or a flood adds 1, and any nonzero result
+        /// A blocked address or a flood adds 1, and any nonzero result
         /// rejects. The address is the RemoteEndPoint text before the first ':'.
         /// </summary>
         protected virtual ushort ScopePriority(Socket mSock)
         {
             ushort Priority = 0;
-            try
-            {
-                mSock.SetIPProtectionLevel(IPProtectionLevel.EdgeRestricted);
-            }
-            catch { Priority++; }
-
-            try
-            {
-                mSock.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.AcceptConnection, true);
-            }
-            catch { Priority++; }
 
             //Check if IP is Banned
             if (fBlockedIps.Contains(mSock.RemoteEndPoint.ToString().Split(':')[0]))

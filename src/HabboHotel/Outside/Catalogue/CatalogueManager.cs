@@ -6,10 +6,8 @@ using DuckEmulator.HabboHotel.Outside.Furniture;
 using System.Collections.Generic;
 using DuckEmulator.HabboHotel.Outside.Items;
 using System.Linq;
-using DuckEmulator.HabboHotel.Outside.Items.Interactions;
 using DuckEmulator.HabboHotel.Outside.Rooms;
 using DuckEmulator.HabboHotel.Inside.Storage.MySql.Database.Interfaces;
-using DuckEmulator.HabboHotel.Outside.Plugins;
 
 namespace DuckEmulator.HabboHotel.Outside.Catalogue
 {

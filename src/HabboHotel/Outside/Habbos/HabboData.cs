@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
-using DuckEmulator.Core;
 using DuckEmulator.Security;
 using System.Collections.Generic;
 using DuckEmulator.Utilities;

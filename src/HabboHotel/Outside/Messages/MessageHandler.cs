@@ -4,21 +4,16 @@ using System.Linq;
 using System.Text;
 using DuckEmulator.HabboHotel.Inside.Storage.MySql.Database.Interfaces;
 using DuckEmulator.HabboHotel.Outside.Achievements;
-using DuckEmulator.HabboHotel.Outside.Bots;
 using DuckEmulator.HabboHotel.Outside.Catalogue;
 using DuckEmulator.HabboHotel.Outside.Clients;
 using DuckEmulator.HabboHotel.Outside.Furniture;
-using DuckEmulator.HabboHotel.Outside.Globalization;
 using DuckEmulator.HabboHotel.Outside.Habbos;
 using DuckEmulator.HabboHotel.Outside.Habbos.HabStructure;
 using DuckEmulator.HabboHotel.Outside.Messages.Types;
 using DuckEmulator.HabboHotel.Outside.Misc;
 using DuckEmulator.HabboHotel.Outside.Navigator;
-using DuckEmulator.HabboHotel.Outside.Pets;
 using DuckEmulator.HabboHotel.Outside.Rooms;
-using DuckEmulator.HabboHotel.Outside.Rooms.Data;
 using DuckEmulator.HabboHotel.Outside.Rooms.Trade;
-using DuckEmulator.HabboHotel.Outside.Rooms.UserComb;
 using DuckEmulator.Security;
 
 namespace DuckEmulator.HabboHotel.Outside.Messages
@@ -75,7 +70,7 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
 
             foreach (var str in blockedSQLwords.ToList())
                 if (_Req.GetBody().ToLower().Contains(str))
-                    _Req = null;
+                    return null;
 
             return _Req;
         }

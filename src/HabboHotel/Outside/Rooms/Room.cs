@@ -703,7 +703,7 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
             User.CanWalk = false;
             if (User.X == RoomModel.DoorX && User.Y == RoomModel.DoorY)
             {
-                RemoveUserFromRoom(Id, true);
+                RemoveUserFromRoom(User.VirtualId, true);
             }
             // Set after a possible removal, so a user already at the door leaves without the kick
             // notice.

@@ -1,0 +1,310 @@
+-- Schema of the hotel database: every table and column the SQL in src/ names (MariaDB 10.11).
+
+DROP TABLE IF EXISTS users;
+CREATE TABLE users (
+  id INT UNSIGNED NOT NULL AUTO_INCREMENT,
+  username VARCHAR(50) NOT NULL DEFAULT '',
+  email VARCHAR(255) NOT NULL DEFAULT '',
+  `rank` INT NOT NULL DEFAULT 1,
+  motto VARCHAR(255) NOT NULL DEFAULT '',
+  look VARCHAR(255) NOT NULL DEFAULT '',
+  gender VARCHAR(10) NOT NULL DEFAULT 'M',
+  credits INT NOT NULL DEFAULT 0,
+  pixels INT NOT NULL DEFAULT 0,
+  score INT NOT NULL DEFAULT 0,
+  respect INT NOT NULL DEFAULT 0,
+  daily_respect INT NOT NULL DEFAULT 3,
+  daily_respect_pet INT NOT NULL DEFAULT 3,
+  respect_update VARCHAR(50) NOT NULL DEFAULT '',
+  respect_given INT NOT NULL DEFAULT 0,
+  home_room INT UNSIGNED NOT NULL DEFAULT 0,
+  timeonline INT NOT NULL DEFAULT 0,
+  room_visits INT NOT NULL DEFAULT 0,
+  following_logins INT NOT NULL DEFAULT 0,
+  login_day INT NOT NULL DEFAULT 0,
+  time_in_room INT NOT NULL DEFAULT 0,
+  furni_count INT NOT NULL DEFAULT 0,
+  furni_count_unsigned INT NOT NULL DEFAULT 0,
+  icetag_time INT NOT NULL DEFAULT 0,
+  icetag_perks INT NOT NULL DEFAULT 0,
+  current_quest_id INT UNSIGNED NOT NULL DEFAULT 0,
+  current_quest_progress INT NOT NULL DEFAULT 0,
+  sso_ticket VARCHAR(100) NOT NULL DEFAULT '',
+  ip_reg VARCHAR(50) NOT NULL DEFAULT '',
+  last_login DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (id),
+  UNIQUE KEY username (username),
+  KEY sso_ticket (sso_ticket)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+DROP TABLE IF EXISTS user_favorites;
+CREATE TABLE user_favorites (
+  id INT UNSIGNED NOT NULL AUTO_INCREMENT,
+  user_id INT UNSIGNED NOT NULL DEFAULT 0,
+  room_id INT UNSIGNED NOT NULL DEFAULT 0,
+  PRIMARY KEY (id),
+  KEY user_id (user_id),
+  KEY room_id (room_id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+DROP TABLE IF EXISTS user_tags;
+CREATE TABLE user_tags (
+  id INT UNSIGNED NOT NULL AUTO_INCREMENT,
+  user_id INT UNSIGNED NOT NULL DEFAULT 0,
+  tag VARCHAR(50) NOT NULL DEFAULT '',
+  PRIMARY KEY (id),
+  KEY user_id (user_id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+DROP TABLE IF EXISTS user_achievements;
+CREATE TABLE user_achievements (
+  id INT UNSIGNED NOT NULL AUTO_INCREMENT,
+  user_id INT UNSIGNED NOT NULL DEFAULT 0,
+  achievement_id INT UNSIGNED NOT NULL DEFAULT 0,
+  level INT NOT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY user_id (user_id, achievement_id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+DROP TABLE IF EXISTS user_quests;
+CREATE TABLE user_quests (
+  id INT UNSIGNED NOT NULL AUTO_INCREMENT,
+  user_id INT UNSIGNED NOT NULL DEFAULT 0,
+  quest_id INT UNSIGNED NOT NULL DEFAULT 0,
+  PRIMARY KEY (id),
+  KEY user_id (user_id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+DROP TABLE IF EXISTS user_badges;
+CREATE TABLE user_badges (
+  id INT UNSIGNED NOT NULL AUTO_INCREMENT,
+  user_id INT UNSIGNED NOT NULL DEFAULT 0,
+  badgecode VARCHAR(100) NOT NULL DEFAULT '',
+  slot INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (id),
+  KEY user_id (user_id, badgecode)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+DROP TABLE IF EXISTS user_friends;
+CREATE TABLE user_friends (
+  user_id INT UNSIGNED NOT NULL DEFAULT 0,
+  friend_id INT UNSIGNED NOT NULL DEFAULT 0,
+  KEY user_id (user_id, friend_id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+DROP TABLE IF EXISTS user_friendrequests;
+CREATE TABLE user_friendrequests (
+  from_id INT UNSIGNED NOT NULL DEFAULT 0,
+  to_id INT UNSIGNED NOT NULL DEFAULT 0,
+  KEY to_id (to_id, from_id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+DROP TABLE IF EXISTS user_effects;
+CREATE TABLE user_effects (
+  user_id INT UNSIGNED NOT NULL DEFAULT 0,
+  effect_id INT UNSIGNED NOT NULL DEFAULT 0,
+  total_duration INT NOT NULL DEFAULT 0,
+  is_activated INT NOT NULL DEFAULT 0,
+  activated_stamp DOUBLE NOT NULL DEFAULT 0,
+  KEY user_id (user_id, effect_id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+DROP TABLE IF EXISTS room_models;
+CREATE TABLE room_models (
+  id VARCHAR(50) NOT NULL,
+  map TEXT NOT NULL,
+  door_x INT NOT NULL DEFAULT 0,
+  door_y INT NOT NULL DEFAULT 0,
+  door_z INT NOT NULL DEFAULT 0,
+  door_rot INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+DROP TABLE IF EXISTS private_rooms;
+CREATE TABLE private_rooms (
+  id INT UNSIGNED NOT NULL AUTO_INCREMENT,
+  name VARCHAR(255) NOT NULL DEFAULT '',
+  description TEXT NOT NULL DEFAULT '',
+  owner VARCHAR(50) NOT NULL DEFAULT '',
+  room_model VARCHAR(50) NOT NULL DEFAULT 'model_a',
+  allow_hidewall INT NOT NULL DEFAULT 0,
+  walls_type INT NOT NULL DEFAULT 0,
+  floor_type INT NOT NULL DEFAULT 0,
+  room_score INT NOT NULL DEFAULT 0,
+  landscape VARCHAR(50) NOT NULL DEFAULT '0.0',
+  wallpaper VARCHAR(50) NOT NULL DEFAULT '0.0',
+  floor VARCHAR(50) NOT NULL DEFAULT '0.0',
+  state INT NOT NULL DEFAULT 0,
+  password VARCHAR(255) NOT NULL DEFAULT '',
+  max_users INT NOT NULL DEFAULT 25,
+  category INT NOT NULL DEFAULT 0,
+  tags TEXT NOT NULL DEFAULT '',
+  icon_foreground INT NOT NULL DEFAULT 0,
+  icon_background INT NOT NULL DEFAULT 0,
+  icon_items TEXT NOT NULL DEFAULT '',
+  allow_pets INT NOT NULL DEFAULT 0,
+  allow_pets_eat INT NOT NULL DEFAULT 0,
+  allow_walkthough INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (id),
+  KEY owner (owner),
+  KEY name (name)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+DROP TABLE IF EXISTS private_room_rights;
+CREATE TABLE private_room_rights (
+  room_id INT UNSIGNED NOT NULL DEFAULT 0,
+  user_id INT UNSIGNED NOT NULL DEFAULT 0,
+  KEY room_id (room_id, user_id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+DROP TABLE IF EXISTS room_bans;
+CREATE TABLE room_bans (
+  room_id INT UNSIGNED NOT NULL DEFAULT 0,
+  user_id INT UNSIGNED NOT NULL DEFAULT 0,
+  KEY room_id (room_id, user_id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+DROP TABLE IF EXISTS private_categorys;
+CREATE TABLE private_categorys (
+  id INT NOT NULL,
+  min_rank INT NOT NULL DEFAULT 1,
+  name VARCHAR(100) NOT NULL DEFAULT '',
+  PRIMARY KEY (id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+DROP TABLE IF EXISTS public_categorys;
+CREATE TABLE public_categorys (
+  id INT UNSIGNED NOT NULL AUTO_INCREMENT,
+  name VARCHAR(100) NOT NULL DEFAULT '',
+  image VARCHAR(100) NOT NULL DEFAULT '',
+  enabled INT NOT NULL DEFAULT 1,
+  PRIMARY KEY (id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+DROP TABLE IF EXISTS public_rooms;
+CREATE TABLE public_rooms (
+  id INT UNSIGNED NOT NULL AUTO_INCREMENT,
+  private_room_id INT UNSIGNED NOT NULL DEFAULT 0,
+  image VARCHAR(100) NOT NULL DEFAULT '',
+  image_type INT NOT NULL DEFAULT 0,
+  public_category INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+DROP TABLE IF EXISTS furniture;
+CREATE TABLE furniture (
+  id INT UNSIGNED NOT NULL AUTO_INCREMENT,
+  item_name VARCHAR(100) NOT NULL DEFAULT '',
+  type VARCHAR(10) NOT NULL DEFAULT 's',
+  width INT NOT NULL DEFAULT 1,
+  length INT NOT NULL DEFAULT 1,
+  stack_height DOUBLE NOT NULL DEFAULT 0,
+  can_stack INT NOT NULL DEFAULT 0,
+  can_sit INT NOT NULL DEFAULT 0,
+  is_walkable INT NOT NULL DEFAULT 0,
+  sprite_id INT UNSIGNED NOT NULL DEFAULT 0,
+  allow_recycle INT NOT NULL DEFAULT 1,
+  allow_trade INT NOT NULL DEFAULT 1,
+  allow_marketplace_sell INT NOT NULL DEFAULT 1,
+  allow_gift INT NOT NULL DEFAULT 1,
+  allow_inventory_stack INT NOT NULL DEFAULT 1,
+  interaction_type VARCHAR(50) NOT NULL DEFAULT 'default',
+  interaction_modes_count INT NOT NULL DEFAULT 1,
+  vending_ids VARCHAR(255) NOT NULL DEFAULT '',
+  PRIMARY KEY (id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+DROP TABLE IF EXISTS items;
+CREATE TABLE items (
+  id INT UNSIGNED NOT NULL,
+  user_id INT UNSIGNED NOT NULL DEFAULT 0,
+  room_id INT UNSIGNED NOT NULL DEFAULT 0,
+  base_id INT UNSIGNED NOT NULL DEFAULT 0,
+  x INT NOT NULL DEFAULT 0,
+  y INT NOT NULL DEFAULT 0,
+  z DOUBLE NOT NULL DEFAULT 0,
+  rot INT NOT NULL DEFAULT 0,
+  wall_pos VARCHAR(255) NOT NULL DEFAULT '',
+  extra_data TEXT NOT NULL DEFAULT '',
+  PRIMARY KEY (id),
+  KEY user_id (user_id),
+  KEY room_id (room_id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+DROP TABLE IF EXISTS catalog_pages;
+CREATE TABLE catalog_pages (
+  id INT NOT NULL AUTO_INCREMENT,
+  parent_id INT NOT NULL DEFAULT -1,
+  caption VARCHAR(100) NOT NULL DEFAULT '',
+  visible INT NOT NULL DEFAULT 1,
+  enabled INT NOT NULL DEFAULT 1,
+  min_rank INT UNSIGNED NOT NULL DEFAULT 1,
+  club_only INT NOT NULL DEFAULT 0,
+  vip_only INT NOT NULL DEFAULT 0,
+  icon_color INT NOT NULL DEFAULT 1,
+  icon_image INT NOT NULL DEFAULT 1,
+  page_layout VARCHAR(50) NOT NULL DEFAULT 'default_3x3',
+  page_headline VARCHAR(255) NOT NULL DEFAULT '',
+  page_teaser VARCHAR(255) NOT NULL DEFAULT '',
+  page_special VARCHAR(255) NOT NULL DEFAULT '',
+  page_text1 TEXT NOT NULL DEFAULT '',
+  page_text2 TEXT NOT NULL DEFAULT '',
+  page_text_details TEXT NOT NULL DEFAULT '',
+  page_text_teaser TEXT NOT NULL DEFAULT '',
+  order_num INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+DROP TABLE IF EXISTS catalog_items;
+CREATE TABLE catalog_items (
+  id INT UNSIGNED NOT NULL AUTO_INCREMENT,
+  page_id INT NOT NULL DEFAULT 0,
+  item_ids INT UNSIGNED NOT NULL DEFAULT 0,
+  catalog_name VARCHAR(100) NOT NULL DEFAULT '',
+  cost_credits INT NOT NULL DEFAULT 0,
+  cost_pixels INT NOT NULL DEFAULT 0,
+  amount INT NOT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY page_id (page_id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+DROP TABLE IF EXISTS achievements;
+CREATE TABLE achievements (
+  id INT UNSIGNED NOT NULL,
+  type INT NOT NULL DEFAULT 0,
+  levels INT NOT NULL DEFAULT 1,
+  badgecode VARCHAR(100) NOT NULL DEFAULT '',
+  multiplay INT NOT NULL DEFAULT 1,
+  pixelreward INT NOT NULL DEFAULT 0,
+  doubler DOUBLE NOT NULL DEFAULT 1,
+  order_num INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+DROP TABLE IF EXISTS achievements_data;
+CREATE TABLE achievements_data (
+  achievement_id INT UNSIGNED NOT NULL,
+  level INT NOT NULL,
+  need INT NOT NULL DEFAULT 1,
+  PRIMARY KEY (achievement_id, level)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+DROP TABLE IF EXISTS quest_categorys;
+CREATE TABLE quest_categorys (
+  id INT UNSIGNED NOT NULL,
+  type VARCHAR(50) NOT NULL DEFAULT '',
+  order_num INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+DROP TABLE IF EXISTS quests;
+CREATE TABLE quests (
+  id INT UNSIGNED NOT NULL,
+  category INT UNSIGNED NOT NULL DEFAULT 0,
+  action VARCHAR(50) NOT NULL DEFAULT '',
+  amount INT NOT NULL DEFAULT 1,
+  reward INT NOT NULL DEFAULT 0,
+  reward_count INT NOT NULL DEFAULT 0,
+  level_num INT NOT NULL DEFAULT 1,
+  PRIMARY KEY (id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;

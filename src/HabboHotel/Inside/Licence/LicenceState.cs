@@ -1,0 +1,10 @@
+namespace DuckEmulator.HabboHotel.Inside.Licence
+{
+    enum LicenceState
+    {
+        NotFound,
+        InUse,
+        ServerDead,
+        Valid
+    }
+}

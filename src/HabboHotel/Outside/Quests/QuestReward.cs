@@ -1,0 +1,7 @@
+namespace DuckEmulator.HabboHotel.Outside.Quests
+{
+    enum QuestReward
+    {
+        Pixels
+    }
+}

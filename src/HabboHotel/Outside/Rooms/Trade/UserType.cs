@@ -1,0 +1,8 @@
+namespace DuckEmulator.HabboHotel.Outside.Rooms.Trade
+{
+    enum UserType
+    {
+        Sender,
+        Receiver
+    }
+}

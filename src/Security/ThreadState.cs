@@ -1,0 +1,11 @@
+namespace DuckEmulator.Security
+{
+    enum ThreadState
+    {
+        Null,
+        Filled,
+        Waiting,
+        Running,
+        Disposed
+    }
+}

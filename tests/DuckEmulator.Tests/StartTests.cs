@@ -1,0 +1,66 @@
+using System.Net;
+using System.Net.Sockets;
+using DuckEmulator.HabboHotel.Inside.Licence;
+using Xunit;
+
+namespace DuckEmulator.Tests
+{
+    /// <summary>
+    /// The start as a user runs it: the licence stand-in (started by .ci/run) refuses, so nothing
+    /// else is opened.
+    /// </summary>
+    [Collection("Start")]
+    public class StartTests
+    {
+        [Fact]
+        public void RefusedLicenceOpensNothing()
+        {
+            DuckEnvironment.LicenceState = LicenceState.ServerDead;
+
+            DuckEnvironment.Start();
+
+            Assert.Equal(LicenceState.NotFound, DuckEnvironment.LicenceState);
+            AssertNothingBuilt();
+        }
+
+        [Fact]
+        public void DeadLicenceServerOpensNothing()
+        {
+            TcpListener Free = new TcpListener(IPAddress.Loopback, 0);
+            Free.Start();
+            string Port = ((IPEndPoint)Free.LocalEndpoint).Port.ToString();
+            Free.Stop();
+            string Configured = HotelFixture.Settings["licence.port"];
+            HotelFixture.Settings["licence.port"] = Port;
+            try
+            {
+                DuckEnvironment.Start();
+            }
+            finally
+            {
+                HotelFixture.Settings["licence.port"] = Configured;
+            }
+
+            Assert.Equal(LicenceState.ServerDead, DuckEnvironment.LicenceState);
+            AssertNothingBuilt();
+        }
+
+        private static void AssertNothingBuilt()
+        {
+            Assert.False(DuckEnvironment.Started);
+            Assert.Null(DuckEnvironment.SocketListener);
+            Assert.Null(DuckEnvironment.RemoteSocket);
+            Assert.Null(DuckEnvironment.DatabaseManager);
+            Assert.Null(DuckEnvironment.ItemManager);
+            Assert.Null(DuckEnvironment.AchievementManager);
+            Assert.Null(DuckEnvironment.ClientManager);
+            Assert.Null(DuckEnvironment.CatalogueManager);
+            Assert.Null(DuckEnvironment.RoomManager);
+            Assert.Null(DuckEnvironment.NavigatorManager);
+            Assert.Null(DuckEnvironment.PixelManager);
+            Assert.Null(DuckEnvironment.Global);
+            Assert.Null(DuckEnvironment.TradeManager);
+            Assert.Null(DuckEnvironment.QuestManager);
+        }
+    }
+}
