@@ -31,10 +31,20 @@ namespace DuckEmulator.Tests
     {
         internal static Dictionary<string, string> Settings => DuckEnvironment.ConfigManager.KeyVals;
 
-        private readonly string Database;
+        private readonly string Database, SocketPort, RemotePort;
 
-        public HotelFixture()
+        public HotelFixture() : this(0)
         {
+        }
+
+        /// <param name="PortShift">Moves the client and admin ports, for a second environment in
+        /// the same run (the admin socket is never closed, so its port stays taken).</param>
+        protected HotelFixture(int PortShift)
+        {
+            SocketPort = Settings["socket.port"];
+            RemotePort = Settings["remote.port"];
+            Settings["socket.port"] = (int.Parse(SocketPort) + PortShift).ToString();
+            Settings["remote.port"] = (int.Parse(RemotePort) + PortShift).ToString();
             Database = Settings["sql.database"];
             Settings["sql.database"] = Database + "_test";
             File.Delete("blocked_ips.txt");
@@ -115,10 +125,11 @@ namespace DuckEmulator.Tests
         public void Dispose()
         {
             DuckEnvironment.Dispose();
-            DuckEnvironment.RemoteSocket = null;
             DuckEnvironment.NavigatorManager = null;
             DuckEnvironment.ItemManager = null;
             Settings["sql.database"] = Database;
+            Settings["socket.port"] = SocketPort;
+            Settings["remote.port"] = RemotePort;
         }
     }
 }

@@ -12,6 +12,13 @@ namespace DuckEmulator.Tests
     [Collection("Start")]
     public class StartTests
     {
+        public StartTests()
+        {
+            // The program never drops its admin socket, so one left by an earlier environment of
+            // this run is let go first.
+            DuckEnvironment.RemoteSocket = null;
+        }
+
         [Fact]
         public void RefusedLicenceOpensNothing()
         {

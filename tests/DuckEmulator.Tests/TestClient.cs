@@ -49,6 +49,25 @@ namespace DuckEmulator.Tests
             return Client;
         }
 
+        /// <summary>
+        /// Enters a room as the client does (391, 59, 215, 390, 126) and waits until the server
+        /// has the member standing in it.
+        /// </summary>
+        internal void EnterRoom(uint RoomId, string Password = "")
+        {
+            Send(391, RoomId, Password);
+            Send(59);
+            Send(215);
+            Send(390);
+            Send(126);
+            Assert.True(SpinWait.SpinUntil(() => Habbo != null && Habbo.CurrentRoomId == RoomId && Habbo.GetRoomUser() != null, 3000), "did not enter room " + RoomId);
+        }
+
+        /// <summary>
+        /// The server's side of this signed-in member.
+        /// </summary>
+        internal HabboHotel.Outside.Habbos.HabboData Habbo => DuckEnvironment.ClientManager.GetClientByHabboId(UserId)?.GetHabbo();
+
         internal static byte[] Frame(uint Id, params object[] Parts)
         {
             List<byte> Body = new List<byte>(Base64Encoding.Encode((int)Id, 2));
@@ -178,10 +197,22 @@ namespace DuckEmulator.Tests
 
         public void Dispose()
         {
+            // Closes as the client does: it stops sending and reads on until the server hangs
+            // up, so no unread data turns the close into a reset.
+            try
+            {
+                Socket.Shutdown(SocketShutdown.Send);
+                IsClosedByServer();
+            }
+            catch (SocketException)
+            {
+            }
             Socket.Close();
-            // Waits until the server has let the member go, so the next sign-in is not refused.
+            // Waits until the server has let the member go and out of every room, so the next
+            // test finds neither a refused sign-in nor a user left standing.
             SpinWait.SpinUntil(() => UserId == 0 || DuckEnvironment.ClientManager == null
-                || DuckEnvironment.ClientManager.GetClientByHabboId(UserId) == null, 3000);
+                || (DuckEnvironment.ClientManager.GetClientByHabboId(UserId) == null
+                    && DuckEnvironment.RoomManager.AliveRooms.Values.ToList().All(Room => !Room.IsAlive || Room.RoomEngine.GetUserByHabboId(UserId) == null)), 3000);
         }
     }
 
