@@ -106,10 +106,10 @@ namespace DuckEmulator.HabboHotel.Outside.Catalogue
             // Each top-level page is followed by its direct children.
             foreach (CataloguePage Page in this.Pages.Values.ToList())
             {
-                if (Page.ParentId == -1) Page.SerializeIndex(Message, Habbo);
+                if (Page.ParentId == -1 && Habbo.Rank >= Page.MinRank) Page.SerializeIndex(Message, Habbo);
                 foreach (CataloguePage Page1 in this.Pages.Values.ToList())
                 {
-                    if (Page1.ParentId == Page.PageId) Page1.SerializeIndex(Message, Habbo);
+                    if (Page1.ParentId == Page.PageId && Habbo.Rank >= Page1.MinRank) Page1.SerializeIndex(Message, Habbo);
                 }
             }
 

@@ -236,6 +236,8 @@ namespace DuckEmulator.HabboHotel.Outside.Quests
             using (IQueryAdapter dbClient = DuckEnvironment.GetAdapter())
                 dbClient.runFastQuery("INSERT INTO user_quests (user_id,quest_id) VALUES ('" + Habbo.Id + "','" + Id + "')");
 
+            Habbo.ProgressQuest = 0;
+            Habbo.ProgressForQuest = 0;
             Habbo.UpdateVariable("current_quest_id", 0);
             Habbo.UpdateVariable("current_quest_progress", 0);
             // Setting LastQuestCat makes AcceptNextQuest continue in this category.
