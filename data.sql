@@ -21,7 +21,7 @@ INSERT INTO public_rooms (id, private_room_id, image, image_type, public_categor
 (1, 1, 'lobby', 0, 1);
 
 INSERT INTO furniture (id, item_name, type, width, length, stack_height, can_stack, can_sit, is_walkable, sprite_id, interaction_type, interaction_modes_count) VALUES
-(1, 'plain_table', 's', 1, 1, 1.0, 1, 0, 0, 1, 'default', 1),
+(1, 'plain_table', 's', 1, 1, 1.0, 1, 0, 0, 1, 'default', 2),
 (2, 'plain_poster', 'i', 1, 1, 0.0, 0, 0, 0, 2, 'default', 1),
 (3, 'plain_gate', 's', 1, 1, 1.0, 0, 0, 0, 3, 'gate', 2),
 (4, 'plain_roller', 's', 1, 1, 0.5, 1, 0, 1, 4, 'roller', 1),

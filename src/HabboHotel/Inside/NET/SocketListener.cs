@@ -198,8 +198,12 @@ namespace DuckEmulator.HabboHotel.Inside.NET
         /// </summary>
         internal void Dispose()
         {
-            // Closes the listener, drops the callback and state, and disposes every pooled
-            // connection.
+            // Drops the state first, so the accept that closing ends is not started again, then
+            // closes the listener, drops the callback and disposes every pooled connection.
+            if (fState != null)
+            {
+                fState = null;
+            }
             if (GetServer() != null)
             {
                 GetServer().Close();
@@ -208,10 +212,6 @@ namespace DuckEmulator.HabboHotel.Inside.NET
             if (fAsync != null)
             {
                 fAsync = null;
-            }
-            if (fState != null)
-            {
-                fState = null;
             }
             if (GetFactory() != null)
             {
