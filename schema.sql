@@ -89,13 +89,14 @@ DROP TABLE IF EXISTS user_friends;
 CREATE TABLE user_friends (
   user_id INT UNSIGNED NOT NULL DEFAULT 0,
   friend_id INT UNSIGNED NOT NULL DEFAULT 0,
-  KEY user_id (user_id, friend_id)
+  PRIMARY KEY (user_id, friend_id)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
 DROP TABLE IF EXISTS user_friendrequests;
 CREATE TABLE user_friendrequests (
   from_id INT UNSIGNED NOT NULL DEFAULT 0,
   to_id INT UNSIGNED NOT NULL DEFAULT 0,
+  PRIMARY KEY (from_id, to_id),
   KEY to_id (to_id, from_id)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 

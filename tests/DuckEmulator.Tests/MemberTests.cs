@@ -87,6 +87,26 @@ namespace DuckEmulator.Tests
         }
 
         [Fact]
+        public void ResetConnectionLetsTheMemberSignInAgain()
+        {
+            uint Id = Member(117);
+            TestClient Lost = TestClient.SignIn(Id);
+            Lost.EnterRoom(1);
+            Lost.Socket.LingerState = new System.Net.Sockets.LingerOption(true, 0);
+            Lost.Socket.Close();
+
+            using (TestClient Again = new TestClient())
+            {
+                HotelFixture.Execute("UPDATE users SET sso_ticket = 'again117' WHERE id = @p0", Id);
+                Again.UserId = Id;
+                System.Threading.SpinWait.SpinUntil(() => DuckEnvironment.ClientManager.GetClientByHabboId(Id) == null, 3000);
+                Again.Send(415, "again117");
+                Again.Expect(3);
+                Assert.Null(DuckEnvironment.RoomManager.GetRoom(1)?.RoomEngine.GetUserByHabboId(Id));
+            }
+        }
+
+        [Fact]
         public void ProfileDetailsBalanceScoreLookAndMotto()
         {
             uint Id = Member(102, Credits: 42, Pixels: 7);
@@ -353,6 +373,37 @@ namespace DuckEmulator.Tests
                 Alice.Expect(13);
                 Assert.Equal(0, Count("user_friends WHERE user_id IN (@p0, @p1)", A, B));
             }
+        }
+
+        [Fact]
+        public void RepeatedRequestsKeepOneRowAndBothCanSignIn()
+        {
+            uint A = Member(118), B = Member(119);
+            using (TestClient Alice = TestClient.SignIn(A))
+            {
+                Alice.Send(39, "member119");
+                Alice.Send(39, "member119");
+                Assert.False(Alice.IsClosedByServer(500));
+                Assert.Equal(1, Count("user_friendrequests WHERE from_id = @p0 AND to_id = @p1", A, B));
+
+                using (TestClient Bob = TestClient.SignIn(B))
+                {
+                    Bob.Send(12);
+                    Packet Requests = Bob.Expect(314);
+                    Requests.PopInt();
+                    Assert.Equal(1, Requests.PopInt());
+                    Bob.Send(37, 1, A);
+                    Bob.Expect(13);
+
+                    Alice.Send(39, "member119");
+                    Bob.Expect(132);
+                    Bob.Send(37, 1, A);
+                    Assert.True(System.Threading.SpinWait.SpinUntil(() => Count("user_friendrequests WHERE to_id = @p0", B) == 0, 2000));
+                }
+            }
+            using (TestClient.SignIn(A))
+            using (TestClient.SignIn(B))
+                Assert.Equal(2, Count("user_friends WHERE (user_id = @p0 AND friend_id = @p1) OR (user_id = @p1 AND friend_id = @p0)", A, B));
         }
 
         [Fact]

@@ -139,8 +139,14 @@ namespace DuckEmulator.Tests
                     Assert.Equal(Convert.ToInt32(HotelFixture.Scalar("SELECT COUNT(*) FROM private_rooms WHERE owner = 'test1'")), Listing(Own, 5, ""));
                     Assert.Contains("Navigator den", Own.Text);
 
+                    Two.EnterRoom(1);
                     One.Send(380);
-                    Assert.Equal(2, One.Expect(450).PopInt());
+                    Packet Publics = One.Expect(450);
+                    Assert.Equal(2, Publics.PopInt());
+                    // The category's fields, then the Lobby's up to its user count.
+                    foreach (char Field in "ISSSISSIIIIISSISSI")
+                        if (Field == 'I') Publics.PopInt(); else Publics.PopString();
+                    Assert.Equal(1, Publics.PopInt());
                     One.Send(151);
                     Assert.Equal(3, One.Expect(221).PopInt());
 
@@ -174,7 +180,7 @@ namespace DuckEmulator.Tests
                     Assert.Equal("0", Category.PopString());
                     Assert.Contains("Navigator den", Category.Text);
 
-                    One.Send(346, 0, "Quiz night", "Questions", 2, "fun", "quiz");
+                    One.Send(346, 0, "Quiz night", "Questions", 1, "fun");
                     Assert.NotNull(WaitFor(One, 370, P => P.Text.Contains("Quiz night")));
                     Two.Send(439, "-1");
                     Packet Events = Two.Expect(451);
@@ -182,12 +188,13 @@ namespace DuckEmulator.Tests
                     Assert.Contains("Quiz night", Events.Text);
                     Two.Send(382);
                     Packet Tags = Two.Expect(452);
-                    Assert.Equal(2, Tags.PopInt());
+                    Assert.Equal(1, Tags.PopInt());
                     Assert.Equal("fun", Tags.PopString());
 
+                    CreateRoom(One, "Navigator nook");
                     Two.Send(437, "Navigator");
                     Packet Found = Two.Expect(451);
-                    Assert.Equal(1, Listing(Found, 8, "Navigator"));
+                    Assert.Equal(3, Listing(Found, 8, "Navigator"));
                     Assert.Contains("Navigator den", Found.Text);
                     Two.Send(437, "Nav");
                     Assert.Equal(0, Listing(Two.Expect(451), 8, "Nav"));
@@ -582,9 +589,10 @@ namespace DuckEmulator.Tests
         }
 
         [Fact]
-        public void GateOpensShutsAndWillNotShutOnAUser()
+        public void GateOpensToWalkersShutsToBlockAndWillNotShutOnAUser()
         {
             GiveItem(7011, 1, 3);
+            GiveItem(7012, 1, 1);
             using (TestClient Owner = TestClient.SignIn(1))
             using (TestClient Guest = TestClient.SignIn(2))
             {
@@ -592,7 +600,6 @@ namespace DuckEmulator.Tests
                 Room Room = DuckEnvironment.RoomManager.GetRoom(RoomId);
                 Enter(Owner, RoomId);
                 int GuestId = Enter(Guest, RoomId);
-                WalkTo(Guest, Owner, GuestId, 2, 2);
                 Owner.Send(90, "7011 2 2 0");
                 Owner.Expect(93);
                 Assert.False(Room.Matrix[2, 2]);
@@ -603,6 +610,7 @@ namespace DuckEmulator.Tests
                 Packet Open = Guest.Expect(88);
                 Assert.Equal(("7011", "1"), (Open.PopString(), Open.PopString()));
                 Assert.True(SpinWait.SpinUntil(() => Room.Matrix[2, 2], 1000));
+                WalkTo(Guest, Owner, GuestId, 2, 2);
 
                 Owner.Send(392, 7011, 0);
                 Assert.Null(Guest.Receive(88, 700));
@@ -613,6 +621,11 @@ namespace DuckEmulator.Tests
                 Packet Shut = Guest.Expect(88);
                 Assert.Equal(("7011", "0"), (Shut.PopString(), Shut.PopString()));
                 Assert.True(SpinWait.SpinUntil(() => !Room.Matrix[2, 2], 1000));
+
+                Owner.Send(90, "7012 4 4 0");
+                Owner.Expect(93);
+                Guest.Send(75, 2, 2);
+                Assert.Null(WaitFor(Owner, 34, P => Shows(P, GuestId, 2, 2), 1500));
             }
         }
 
@@ -695,10 +708,13 @@ namespace DuckEmulator.Tests
                 Guest.Expect(111);
                 Owner.Expect(112);
                 Guest.Expect(112);
+                Assert.NotNull(WaitFor(Owner, 34, P => !P.Text.Contains("trd"), 1000));
                 Assert.Equal((2u, 1u), (Convert.ToUInt32(HotelFixture.Scalar("SELECT user_id FROM items WHERE id = 7041")),
                     Convert.ToUInt32(HotelFixture.Scalar("SELECT user_id FROM items WHERE id = 7042"))));
                 Packet Flagged = Guest.Expect(832);
                 Assert.Equal((1, 1, 1, 7041), (Flagged.PopInt(), Flagged.PopInt(), Flagged.PopInt(), Flagged.PopInt()));
+                Owner.Send(71, GuestId);
+                Guest.Expect(104);
             }
         }
     }

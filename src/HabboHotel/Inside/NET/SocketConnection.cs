@@ -43,6 +43,7 @@ namespace DuckEmulator.HabboHotel.Inside.NET
         {
             if (!IsAlive)
             {
+                Dispose();
                 return;
             }
 

@@ -236,13 +236,12 @@ namespace DuckEmulator.HabboHotel.Outside.Navigator
             Response.AppendInt32(8);
             Response.AppendStringWithBreak(Q);
 
-            Response.AppendInt32(SearchList.Count);
+            // A room with an event is written a second time with the event flag, so it appears
+            // twice and counts twice. For example, 2 rooms where one has an event give 3 entries.
+            Response.AppendInt32(SearchList.Count + SearchList.Count(Room => Room.HasEvent));
             foreach (Room Room in SearchList)
             {
                 Room.SerializeNavigator(Response, false);
-                // A room with an event is written a second time with the event flag, so it appears
-                // twice and the written count, which counts rooms, is lower than the entries. For
-                // example, 2 rooms where one has an event give a count of 2 but 3 entries.
                 if (Room.HasEvent)
                 {
                     Room.SerializeNavigator(Response, true);

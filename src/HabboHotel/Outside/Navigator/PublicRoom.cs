@@ -13,9 +13,9 @@ namespace DuckEmulator.HabboHotel.Outside.Navigator
         internal uint PrivateRoomId;
         internal string Image;
         /// <summary>
-        /// Always null, so the user count sent below is always 0.
+        /// The room of PrivateRoomId, null while that room is not loaded.
         /// </summary>
-        internal Room Room { get { return null; } }
+        internal Room Room { get { return DuckEnvironment.RoomManager.GetRoom(PrivateRoomId); } }
 
         internal int ImageType = 0;
         internal uint Category = 0;

@@ -116,15 +116,15 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
                     if (Furni.GetBaseItem().CanWalk)
                     {
                         Matrix[Tile.X, Tile.Y] = true;
-                    }else if (Furni.GetBaseItem().Type == "gate")
+                    }else if (Furni.GetBaseItem().InteractionType.ToLower() == "gate")
                     {
                         int Status;
-                        // A gate whose ExtraData is not a number counts as state 0, which is open.
+                        // A gate whose ExtraData is not a number counts as state 0, which is closed.
                         if(!Int32.TryParse(Furni.ExtraData, out Status))
                         {
                             Status = 0;
                         }
-                        if (Status == 0)
+                        if (Status == 1)
                         {
                             Matrix[Tile.X, Tile.Y] = true;
                         }else
@@ -140,14 +140,14 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
                 {
                     Matrix[Furni.X, Furni.Y] = true;
                 }
-                else if (Furni.GetBaseItem().Type == "gate")
+                else if (Furni.GetBaseItem().InteractionType.ToLower() == "gate")
                 {
                     int Status;
                     if (!Int32.TryParse(Furni.ExtraData, out Status))
                     {
                         Status = 0;
                     }
-                    if (Status == 0)
+                    if (Status == 1)
                     {
                         Matrix[Furni.X, Furni.Y] = true;
                     }
@@ -180,7 +180,8 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
 
         /// <summary>
         /// Seats can only be a final step, never walked through. The first seat found on the tile
-        /// decides at once, even when a blocking item shares the tile.
+        /// decides at once, even when a blocking item shares the tile. A gate's tile is left to the
+        /// matrix, which is open while the gate's state is 1.
         /// </summary>
         internal bool CanWalk(int X, int Y, bool LastStep)
         {
@@ -198,7 +199,7 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
                 {
                     return false;
                 }
-                if (!Furni.GetBaseItem().CanWalk)
+                if (!Furni.GetBaseItem().CanWalk && Furni.GetBaseItem().InteractionType.ToLower() != "gate")
                 {
                     return false;
                 }

@@ -371,9 +371,8 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
         }
 
         /// <summary>
-        /// Gathers the first two tags of each category 0 event, without duplicates. Each event must
-        /// have at least two tags. The limit is checked per room, so at 49 tags one room can add
-        /// two, giving 51.
+        /// Gathers the tags of each category 0 event, at most its first two, without duplicates. The
+        /// limit is checked per room, so at 49 tags one room can add two, giving 51.
         /// </summary>
         internal List<string> GetPopulairTags()
         {
@@ -383,14 +382,12 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
                 if (Tags.Count >= 50)
                     continue;
                 
-                if (!Tags.Contains(Room.Event.Tags[0]))
+                foreach (string Tag in Room.Event.Tags.Take(2))
                 {
-                    Tags.Add(Room.Event.Tags[0]);
-                }
-
-                if (!Tags.Contains(Room.Event.Tags[1]))
-                {
-                    Tags.Add(Room.Event.Tags[1]);
+                    if (!Tags.Contains(Tag))
+                    {
+                        Tags.Add(Tag);
+                    }
                 }
             }
 

@@ -62,8 +62,6 @@ namespace DuckEmulator.HabboHotel.Outside.Habbos.HabStructure
                 if (Data == null)
                     continue;
 
-                // A repeated friend_id row makes Add throw and ends the load with only the friends
-                // read so far.
                 Buddies.Add((uint)Data["id"], new Buddy((uint)Data["id"], Data["username"].ToString(), Data["last_login"].ToString(), Data["motto"].ToString()));
             }
         }
@@ -271,13 +269,18 @@ namespace DuckEmulator.HabboHotel.Outside.Habbos.HabStructure
                 return;
             }
 
-            // This only checks requests made to this player by that user, not requests this player
-            // already sent, so repeated calls insert repeated rows.
+            // Neither a request made to this player by that user nor one this player already sent
+            // to that user is stored a second time.
             if (HasRequest(UID))
                 return;
 
             using (IQueryAdapter adapter = DuckEnvironment.GetAdapter())
             {
+                adapter.setQuery("SELECT from_id FROM user_friendrequests WHERE from_id = @from AND to_id = @to LIMIT 1");
+                adapter.addParameter("from", Habbo.Id);
+                adapter.addParameter("to", UID);
+                if (adapter.getRow() != null)
+                    return;
                 adapter.runFastQuery("INSERT INTO user_friendrequests (from_id,to_id) VALUES ('" + Habbo.Id + "','" + UID + "')");
             }
 

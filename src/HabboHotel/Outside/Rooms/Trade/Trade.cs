@@ -231,6 +231,13 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms.Trade
                 this.Receiver.GetClient().GetHabbo().GetInventory().RemoveFurni(Furni.Id);
             }
 
+            // Both users lose the "trd" status that StartTrade set, as StopTrade does.
+            foreach (TradeUser User in new[] { this.Sender, this.Receiver })
+            {
+                User.GetClient().GetHabbo().GetRoomUser().Statusses.Remove("trd");
+                User.GetClient().GetHabbo().GetRoomUser().UpdateStatus();
+            }
+
             // Dispose clears both parties and removes the trade from TradeManager.ActiveTrades.
             this.Dispose();
         }
