@@ -190,7 +190,7 @@ namespace DuckEmulator.Tests
                     Client.Expect(94);
                     Packet Back = Client.Expect(140);
                     Assert.Equal(new object[] { "S", 1, 1, 2 }, new object[] { Back.PopString(), Back.PopInt(), Back.PopInt(), Back.PopInt() });
-                    Assert.Null(Client.Receive(832, 300));
+                    Assert.Null(Client.ReceiveNewItem(300));
                     Assert.Equal(0u, Convert.ToUInt32(HotelFixture.Scalar("SELECT room_id FROM items WHERE id = 9003")));
                 }
             }
@@ -273,10 +273,7 @@ namespace DuckEmulator.Tests
                     Assert.Equal("6", Client.Expect(6).PopString());
                     Assert.Equal(2, Client.Expect(67).PopInt());
                     for (int i = 0; i < 3; i++)
-                    {
-                        Packet New = Client.Expect(832);
-                        Assert.Equal(new[] { 1, 2, 1 }, new[] { New.PopInt(), New.PopInt(), New.PopInt() });
-                    }
+                        Assert.Equal(new[] { 1, 2, 1 }, Client.ReceiveNewItem()[..3]);
                     Assert.Equal(6, Convert.ToInt32(Column("credits", Id)));
                     Assert.Equal(3, Count("items WHERE user_id = @p0 AND base_id = 2 AND room_id = 0", Id));
                     Client.Clear();

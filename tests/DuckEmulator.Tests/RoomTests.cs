@@ -711,8 +711,7 @@ namespace DuckEmulator.Tests
                 Assert.NotNull(WaitFor(Owner, 34, P => !P.Text.Contains("trd"), 1000));
                 Assert.Equal((2u, 1u), (Convert.ToUInt32(HotelFixture.Scalar("SELECT user_id FROM items WHERE id = 7041")),
                     Convert.ToUInt32(HotelFixture.Scalar("SELECT user_id FROM items WHERE id = 7042"))));
-                Packet Flagged = Guest.Expect(832);
-                Assert.Equal((1, 1, 1, 7041), (Flagged.PopInt(), Flagged.PopInt(), Flagged.PopInt(), Flagged.PopInt()));
+                Assert.Equal(new[] { 1, 1, 1, 7041 }, Guest.ReceiveNewItem());
                 Owner.Send(71, GuestId);
                 Guest.Expect(104);
             }

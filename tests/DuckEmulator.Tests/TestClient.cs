@@ -164,6 +164,23 @@ namespace DuckEmulator.Tests
         }
 
         /// <summary>
+        /// The four numbers of the next 832 that flags a new item, or null if none comes in time.
+        /// Badge ones (kind 4), which achievements raised by the minute cycle send at any time,
+        /// are passed over.
+        /// </summary>
+        internal int[] ReceiveNewItem(int Milliseconds = 3000)
+        {
+            Packet New;
+            while ((New = Receive(832, Milliseconds)) != null)
+            {
+                int[] Fields = { New.PopInt(), New.PopInt(), New.PopInt(), New.PopInt() };
+                if (Fields[1] != 4)
+                    return Fields;
+            }
+            return null;
+        }
+
+        /// <summary>
         /// Drops every message read so far, after waiting for what is still on its way.
         /// </summary>
         internal void Clear(int Milliseconds = 300)
