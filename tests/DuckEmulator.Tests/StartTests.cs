@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using DuckEmulator.HabboHotel.Inside.NET;
 using DuckEmulator.HabboHotel.Inside.Licence;
 using Xunit;
 
@@ -15,7 +17,11 @@ namespace DuckEmulator.Tests
         public StartTests()
         {
             // The program never drops its admin socket, so one left by an earlier environment of
-            // this run is let go first.
+            // this run is let go first, once the admin connections of earlier tests have closed
+            // (a closing connection still reads it).
+            RemoteSocket Earlier = DuckEnvironment.RemoteSocket;
+            if (Earlier != null)
+                Assert.True(SpinWait.SpinUntil(() => Earlier.SerializeConnections().Count == 0, 3000));
             DuckEnvironment.RemoteSocket = null;
         }
 
