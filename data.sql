@@ -29,7 +29,8 @@ INSERT INTO furniture (id, item_name, type, width, length, stack_height, can_sta
 (6, 'wallpaper_single_101', 'i', 1, 1, 0.0, 0, 0, 0, 6, 'default', 1),
 (7, 'floor_a2', 'i', 1, 1, 0.0, 0, 0, 0, 7, 'default', 1),
 (8, 'landscape_plain', 'i', 1, 1, 0.0, 0, 0, 0, 8, 'default', 1),
-(9, 'effect_4', 'e', 1, 1, 0.0, 0, 0, 0, 4, 'default', 1);
+(9, 'effect_4', 'e', 1, 1, 0.0, 0, 0, 0, 4, 'default', 1),
+(10, 'post_it', 'i', 1, 1, 0.0, 0, 0, 0, 10, 'postit', 1);
 
 INSERT INTO catalog_pages (id, parent_id, caption, visible, enabled, min_rank, page_layout, page_headline, page_text1, order_num) VALUES
 (1, -1, 'Furni', 1, 1, 1, 'default_3x3', 'furni', 'Plain furniture', 1),

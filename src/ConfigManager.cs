@@ -37,13 +37,12 @@ namespace DuckEmulator
 						{
 							if (Line.Contains ('=')) 
 							{
-								// Only the text before the first '=' and the text between the
-								// first and second '=' are kept, so a value containing '=' is cut
-								// short. A repeated key throws from Add.
+								// The key ends at the first '='; the rest of the line, any '='
+								// included, is the value. A repeated key keeps its last value.
 								string[] Split = Line.Split (new char[] {
 									'='
-								});
-								KeyVals.Add (Split [0], Split [1]);
+								}, 2);
+								KeyVals [Split [0]] = Split [1];
 							}
 						}
 					}

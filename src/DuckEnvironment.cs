@@ -457,9 +457,8 @@ namespace DuckEmulator
         /// <returns>System.String.</returns>
         internal static string GetRamUsage()
         {
-            // Working set in bytes divided by 2300, with no unit. 230,000,000 bytes shows as
-            // 100000.
-            return "RAM : " + Environment.WorkingSet / 2300;
+            // Working set in whole megabytes: 230,000,000 bytes shows as 219 MB.
+            return "RAM : " + Environment.WorkingSet / 1048576 + " MB";
         }
 
         /// <summary>

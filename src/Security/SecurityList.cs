@@ -26,9 +26,11 @@ namespace DuckEmulator.Security
 
         public SecurityList(SecurityList<TKey> original)
         {
-            // Copies the other list by enumerating it, which takes that list's read lock and
-            // yields a snapshot.
-            _inner = new List<TKey>(original);
+            // Copies the other list under that list's read lock, so its count and items agree.
+            using (original._lock.ReadLock())
+            {
+                _inner = new List<TKey>(original._inner);
+            }
         }
 
         /// <summary>
@@ -202,7 +204,7 @@ namespace DuckEmulator.Security
 
         #region Fields
         private readonly List<TKey> _inner;
-        private readonly ReaderWriterLockSlim _lock = new ReaderWriterLockSlim();
+        private readonly ReaderWriterLockSlim _lock = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
         #endregion
     }
 }

@@ -79,10 +79,11 @@ namespace DuckEmulator.Security
         /// </summary>
         internal void Synchronize()
         {
-            if (!this.Alive)
+            // A task that has already started is left to run; only a cold one runs here, on this thread.
+            if (!this.Alive || this.GetTask().Status != TaskStatus.Created)
                 return;
 
-            this.GetTask().RunSynchronously(TaskScheduler.FromCurrentSynchronizationContext());
+            this.GetTask().RunSynchronously();
         }
 
         /// <summary>

@@ -4,8 +4,8 @@ namespace DuckEmulator.Utilities
     {
         internal static byte[] ChompBytes(byte[] bzBytes, int Offset, int numBytes)
         {
-            if (numBytes > bzBytes.Length)
-                numBytes = bzBytes.Length;
+            if (numBytes > bzBytes.Length - Offset)
+                numBytes = bzBytes.Length - Offset;
 
             if (numBytes < 0)
                 numBytes = 0;

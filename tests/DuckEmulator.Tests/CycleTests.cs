@@ -53,6 +53,15 @@ namespace DuckEmulator.Tests
                 Packet Awake = Client.Expect(486);
                 Awake.PopInt();
                 Assert.False(Awake.PopBool());
+
+                // An awake check starts the idle count over, so five idle checks, a waking and one
+                // more idle check leave the room loaded.
+                HabboHotel.Outside.Rooms.Room Room = Client.Habbo.GetCurrentRoom();
+                Room.IdleTime = 5;
+                DuckEnvironment.Global.Cycle();
+                Client.Habbo.GetRoomUser().LastUpdated = DateTime.Now.AddMinutes(-5);
+                DuckEnvironment.Global.Cycle();
+                Assert.True(Room.IsAlive);
             }
         }
 
@@ -95,6 +104,23 @@ namespace DuckEmulator.Tests
             }
         }
 
+        [Fact]
+        public void ThreadRunsItsColdTaskOnAThreadWithoutAContext()
+        {
+            bool Ran = false;
+            Exception Failure = null;
+            Security.SecurityThread Held = new Security.SecurityThread(() => Ran = true);
+            Thread Worker = new Thread(() =>
+            {
+                try { Held.Synchronize(); }
+                catch (Exception e) { Failure = e; }
+            });
+            Worker.Start();
+            Worker.Join();
+            Assert.Null(Failure);
+            Assert.True(Ran);
+        }
+
         private static byte[] Remote(string Command, string LocalIp = "127.0.0.1")
         {
             using (Socket Admin = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
@@ -130,6 +156,7 @@ namespace DuckEmulator.Tests
                 Assert.Equal("Hotel closes soon", Client.Expect(139).PopString());
 
                 Assert.Equal(64, Remote("7").Length);
+                Assert.Equal(64, Remote("notice\u0001text").Length);
                 Assert.Empty(Remote("1\u0001not from here", "127.0.0.2"));
                 Assert.Null(Client.Receive(139, 500));
             }

@@ -268,6 +268,12 @@ namespace DuckEmulator.Tests
                     Assert.DoesNotContain("Staff", Index.Text);
                     Client.Send(102, 1);
                     Assert.Contains("plain_poster", Client.Expect(127).Text);
+                    HotelFixture.Execute("INSERT INTO catalog_pages (id, caption, page_layout, page_headline, page_text1, page_text_details) VALUES (3, 'Music', 'soundmachine', 'music', 'Tunes', 'Details')");
+                    DuckEnvironment.CatalogueManager.LoadPages();
+                    Client.Send(102, 3);
+                    Packet Music = Client.Expect(127);
+                    Assert.Equal(new object[] { 3, "soundmachine", 2, "music", "", 2, "Tunes", "Details", 0 },
+                        new object[] { Music.PopInt(), Music.PopString(), Music.PopInt(), Music.PopString(), Music.PopString(), Music.PopInt(), Music.PopString(), Music.PopString(), Music.PopInt() });
 
                     Client.Send(100, 1, 50, "");
                     Assert.Equal("6", Client.Expect(6).PopString());
@@ -293,6 +299,7 @@ namespace DuckEmulator.Tests
             finally
             {
                 HotelFixture.Execute("DELETE FROM catalog_items WHERE id = 50");
+                HotelFixture.Execute("DELETE FROM catalog_pages WHERE id = 3");
                 DuckEnvironment.CatalogueManager.LoadPages();
             }
         }
@@ -392,10 +399,10 @@ namespace DuckEmulator.Tests
                     Bob.Send(37, 1, A);
                     Bob.Expect(13);
 
+                    // A friend is not asked again.
                     Alice.Send(39, "member119");
-                    Bob.Expect(132);
-                    Bob.Send(37, 1, A);
-                    Assert.True(System.Threading.SpinWait.SpinUntil(() => Count("user_friendrequests WHERE to_id = @p0", B) == 0, 2000));
+                    Assert.Null(Bob.Receive(132, 500));
+                    Assert.Equal(0, Count("user_friendrequests WHERE to_id = @p0", B));
                 }
             }
             using (TestClient.SignIn(A))
@@ -450,6 +457,20 @@ namespace DuckEmulator.Tests
                 Assert.Null(Again.Receive(437, 500));
                 Assert.Equal(110, Convert.ToInt32(Column("pixels", Id)));
             }
+
+            // Signed in yesterday as well: level 2 pays the reward of level 2 (10 x 2).
+            HotelFixture.Execute("UPDATE users SET login_day = @p1 WHERE id = @p0", Id, DateTime.Now.AddDays(-1).DayOfYear);
+            using (TestClient Next = TestClient.SignIn(Id))
+            {
+                Packet Unlocked = Next.Expect(437);
+                Assert.Equal(new[] { 3, 2 }, new[] { Unlocked.PopInt(), Unlocked.PopInt() });
+                Assert.Equal(130, Convert.ToInt32(Column("pixels", Id)));
+            }
+
+            // A login day later in the year than today was last year: the streak starts over.
+            HotelFixture.Execute("UPDATE users SET login_day = @p1, following_logins = 5 WHERE id = @p0", Id, DateTime.Now.DayOfYear + 1);
+            using (TestClient.SignIn(Id))
+                Assert.Equal((DateTime.Now.DayOfYear, 1), (Convert.ToInt32(Column("login_day", Id)), Convert.ToInt32(Column("following_logins", Id))));
         }
 
         [Fact]

@@ -123,6 +123,8 @@ namespace DuckEmulator.Tests
         public void NavigatorListsRoomsFavouritesEventsAndSearches()
         {
             HotelFixture.Execute("INSERT INTO user_friends (user_id, friend_id) VALUES (1, 2), (2, 1)");
+            HotelFixture.Execute("INSERT INTO public_rooms (id, private_room_id, image, public_category) VALUES (2, 2, 'closed', 9)");
+            DuckEnvironment.NavigatorManager.LoadPubRooms();
             try
             {
                 using (TestClient One = TestClient.SignIn(1))
@@ -212,6 +214,8 @@ namespace DuckEmulator.Tests
             {
                 HotelFixture.Execute("DELETE FROM user_friends WHERE user_id IN (1, 2)");
                 HotelFixture.Execute("UPDATE users SET home_room = 0 WHERE id = 1");
+                HotelFixture.Execute("DELETE FROM public_rooms WHERE id = 2");
+                DuckEnvironment.NavigatorManager.LoadPubRooms();
             }
         }
 
@@ -286,6 +290,7 @@ namespace DuckEmulator.Tests
                 Assert.Equal("test3", Owner.Expect(91).PopString());
                 Owner.Send(98, "test3", false);
                 Other.Expect(131);
+                Other.Send(59);
                 Assert.Null(Other.Receive(69, 500));
 
                 // Password: a wrong one sends the member home, the right one in any case lets in.
@@ -295,6 +300,7 @@ namespace DuckEmulator.Tests
                 Guest.Send(391, RoomId, "wrong1");
                 Assert.Equal(-100002, Guest.Expect(33).PopInt());
                 Guest.Expect(18);
+                Guest.Send(59);
                 Assert.Null(Guest.Receive(69, 300));
                 Enter(Guest, RoomId, "secret1");
                 Assert.Equal(2, DuckEnvironment.RoomManager.GetRoom(RoomId).UserCount);
@@ -302,31 +308,27 @@ namespace DuckEmulator.Tests
         }
 
         [Fact]
-        public void FullRoomTurnsTheNextMemberAway()
+        public void FullRoomTurnsTheNextMemberAwayButNotOwnerOrStaff()
         {
-            List<TestClient> Fillers = new List<TestClient>();
-            try
+            using (TestClient Owner = TestClient.SignIn(1))
+            using (TestClient Guest = TestClient.SignIn(2))
+            using (TestClient Late = TestClient.SignIn(3))
+            using (TestClient Staff = TestClient.SignIn(4))
             {
-                using (TestClient Owner = TestClient.SignIn(1))
-                using (TestClient Late = TestClient.SignIn(3))
-                {
-                    uint RoomId = CreateRoom(Owner, "Crowded hall");
-                    for (uint Id = 101; Id <= 125; Id++)
-                    {
-                        HotelFixture.Execute("INSERT INTO users (id, username, email) VALUES (@p0, @p1, 'filler@localhost')", Id, "filler" + Id);
-                        Fillers.Add(TestClient.SignIn(Id));
-                        Enter(Fillers[Fillers.Count - 1], RoomId);
-                    }
-                    Late.Send(391, RoomId, "");
-                    Assert.True(Late.Expect(224).PopBool());
-                    Late.Expect(18);
-                    Assert.Null(Late.Receive(69, 300));
-                }
-            }
-            finally
-            {
-                Fillers.ForEach(Filler => Filler.Dispose());
-                HotelFixture.Execute("DELETE FROM users WHERE id BETWEEN 101 AND 125");
+                uint RoomId = CreateRoom(Owner, "Crowded hall");
+                Enter(Owner, RoomId);
+                Owner.Send(401, RoomId, "Crowded hall", "", 0, "", 2, 0, 0, false, false, false, false, 0, 0);
+                Owner.Expect(467);
+                Enter(Guest, RoomId);
+                Late.Send(391, RoomId, "");
+                Assert.True(Late.Expect(224).PopBool());
+                Late.Expect(18);
+                Assert.Null(Late.Receive(69, 300));
+                Enter(Staff, RoomId);
+                Owner.Send(53);
+                Owner.Expect(18);
+                Enter(Owner, RoomId);
+                Assert.Equal(3, DuckEnvironment.RoomManager.GetRoom(RoomId).UserCount);
             }
         }
 
@@ -391,6 +393,7 @@ namespace DuckEmulator.Tests
                 Guest.Send(261, RoomId);
                 Assert.Equal(1, Guest.Expect(345).PopInt());
                 Guest.Send(261, RoomId);
+                Guest.Send(261, 0);
                 Owner.Send(261, RoomId);
                 Assert.Null(Guest.Receive(345, 300));
                 Assert.Null(Owner.Receive(345, 300));
@@ -404,6 +407,13 @@ namespace DuckEmulator.Tests
                 Guest.Send(75, 3, 2);
                 Assert.NotNull(WaitFor(Owner, 34, P => P.Text.Contains("mv 1,")));
                 Assert.NotNull(WaitFor(Owner, 34, P => Shows(P, GuestId, 3, 2)));
+
+                // The owner deletes the room while the guest is still walking: the walk ends.
+                RoomUser Walker = DuckEnvironment.RoomManager.GetRoom(RoomId).RoomEngine.GetUser((uint)GuestId);
+                Guest.Send(75, 5, 5);
+                Assert.True(SpinWait.SpinUntil(() => Walker.WalkingTask != null, 2000));
+                Owner.Send(23, RoomId);
+                Assert.True(SpinWait.SpinUntil(() => Walker.WalkingTask == null, 3000));
             }
         }
 
@@ -534,6 +544,46 @@ namespace DuckEmulator.Tests
             }
         }
 
+        /// <summary>
+        /// Enters the room and reads its event (370): owner id, room id and owner name.
+        /// </summary>
+        private static void AssertEvent(TestClient Client, uint RoomId)
+        {
+            Client.Send(391, RoomId, "");
+            Packet Event = Client.Expect(370);
+            Assert.Equal(("1", RoomId.ToString(), "test1"), (Event.PopString(), Event.PopString(), Event.PopString()));
+            Load(Client);
+        }
+
+        [Fact]
+        public void EventNamesItsOwnRoomWhenTheOwnerLeavesOrSignsOut()
+        {
+            using (TestClient Guest = TestClient.SignIn(2))
+            {
+                uint RoomId;
+                using (TestClient Owner = TestClient.SignIn(1))
+                {
+                    RoomId = CreateRoom(Owner, "Event hall");
+                    Enter(Owner, RoomId);
+                    Enter(Guest, RoomId);
+                    Owner.Send(346, 0, "Open day", "All welcome", 0);
+                    Guest.Expect(370);
+                    Owner.Send(53);
+                    Owner.Expect(18);
+                    AssertEvent(Guest, RoomId);
+                }
+                AssertEvent(Guest, RoomId);
+            }
+        }
+
+        [Fact]
+        public void MapEndingInALineBreakHasNoEmptyRow()
+        {
+            RoomModel Model = new RoomModel("model_t", "xxx\rx00\r", 1, 1, 0, 2);
+            Assert.Equal((3, 2), (Model.MaxX, Model.MaxY));
+            Model.Serialize(new HabboHotel.Outside.Messages.Types.ServerMessage(31));
+        }
+
         [Fact]
         public void FurnitureIsPlacedMovedUsedPickedUpAndDecorates()
         {
@@ -542,6 +592,7 @@ namespace DuckEmulator.Tests
             GiveItem(7003, 1, 6, "101");
             GiveItem(7004, 1, 7, "110");
             GiveItem(7005, 1, 8, "1.1");
+            GiveItem(7006, 1, 10, "FFFF33 buy milk");
             using (TestClient Owner = TestClient.SignIn(1))
             using (TestClient Guest = TestClient.SignIn(2))
             {
@@ -549,6 +600,11 @@ namespace DuckEmulator.Tests
                 Enter(Owner, RoomId);
                 Enter(Guest, RoomId);
 
+                // The door tile refuses the item, and a refused item counts nothing.
+                int Count = Convert.ToInt32(HotelFixture.Scalar("SELECT furni_count FROM users WHERE id = 1"));
+                Owner.Send(90, "7001 0 3 0");
+                Assert.Null(Guest.Receive(93, 300));
+                Assert.Equal(Count, Convert.ToInt32(HotelFixture.Scalar("SELECT furni_count FROM users WHERE id = 1")));
                 Owner.Send(90, "7001 2 2 0");
                 Packet Placed = Guest.Expect(93);
                 Assert.Equal((7001, 1, 2, 2, 0), (Placed.PopInt(), Placed.PopInt(), Placed.PopInt(), Placed.PopInt(), Placed.PopInt()));
@@ -558,11 +614,15 @@ namespace DuckEmulator.Tests
                 Assert.Equal(11, Owner.Expect(516).PopInt());
                 Owner.Send(90, "7002 :w=3,10 l=12,40 r");
                 Assert.Equal("7002", Guest.Expect(83).PopString());
+                // A note on the wall shows only its colour to the room.
+                Owner.Send(90, "7006 :w=3,12 l=10,40 r");
+                Packet Note = Guest.Expect(83);
+                Assert.Equal(("7006", 10, ":w=3,12 l=10,40 r", "FFFF33"), (Note.PopString(), Note.PopInt(), Note.PopString(), Note.PopString()));
 
                 Owner.Send(73, 7001, 3, 2, 2);
                 Packet Moved = Guest.Expect(95);
                 Assert.Equal((7001, 1, 3, 2, 2), (Moved.PopInt(), Moved.PopInt(), Moved.PopInt(), Moved.PopInt(), Moved.PopInt()));
-                Owner.Send(91, 7002, ":w=4,10 l=12,40 r");
+                Owner.Send(91, 7002, ":w=4,10 l=012,40 r");
                 Assert.Contains(":w=4,10 l=12,40 r", Guest.Expect(85).Text);
                 Assert.Equal(":w=4,10 l=12,40 r", HotelFixture.Scalar("SELECT wall_pos FROM items WHERE id = 7002"));
 
@@ -697,13 +757,23 @@ namespace DuckEmulator.Tests
                 Guest.Send(72, 7042);
                 Owner.Expect(108);
                 Owner.Expect(108);
-                for (int Round = 0; Round < 2; Round++)
+                void BothAccept()
                 {
                     Owner.Send(69);
                     Guest.Expect(109);
                     Guest.Send(69);
                     Guest.Expect(109);
                 }
+                BothAccept();
+                Guest.Expect(111);
+                // An offer changed after the check has to be checked again.
+                Guest.Send(72, 7042);
+                Guest.Send(72, 7042);
+                Owner.Expect(108);
+                Owner.Expect(108);
+                BothAccept();
+                Assert.Null(Guest.Receive(112, 300));
+                BothAccept();
                 Owner.Expect(111);
                 Guest.Expect(111);
                 Owner.Expect(112);

@@ -1,7 +1,9 @@
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using DuckEmulator.HabboHotel.Inside.NET;
+using DuckEmulator.HabboHotel.Inside.Core;
 using DuckEmulator.HabboHotel.Inside.Licence;
 using Xunit;
 
@@ -56,6 +58,22 @@ namespace DuckEmulator.Tests
 
             Assert.Equal(LicenceState.ServerDead, DuckEnvironment.LicenceState);
             AssertNothingBuilt();
+        }
+
+        [Fact]
+        public void SettingValueKeepsItsEqualsSigns()
+        {
+            string Back = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory().FullName);
+            try
+            {
+                File.WriteAllText("settings.ini", "sql.password=a=b==\n");
+                Assert.Equal("a=b==", new ConfigManager().KeyVals["sql.password"]);
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(Back);
+            }
         }
 
         private static void AssertNothingBuilt()

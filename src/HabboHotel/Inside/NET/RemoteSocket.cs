@@ -261,7 +261,11 @@ namespace DuckEmulator.HabboHotel.Inside.NET
             List<string> Arguments = Parse.ToList<string>();
             bool Removed = Arguments.Remove(Parse[0]);
 
-            switch (Convert.ToInt16(Command))
+            short Code;
+            if (!short.TryParse(Command, out Code))
+                return false;
+
+            switch (Code)
             {
                 case 0:
                     {
@@ -300,6 +304,7 @@ namespace DuckEmulator.HabboHotel.Inside.NET
             if (GetSocket() != null)
             {
                 GetSocket().Shutdown(SocketShutdown.Both);
+                GetSocket().Close();
                 fSocket = null;
             }
         }

@@ -226,8 +226,11 @@ namespace DuckEmulator.HabboHotel.Outside.Achievements
                 BackTo = 1;
             }
 
+            // The reward that the progress message (913) showed for this level.
+            int PixelReward = (int)(Achievement.PixelReward * Level * Achievement.Doubler);
+
             Habbo.UpdateVariable("score", Habbo.Score);
-            Habbo.UpdatePixels(Achievement.PixelReward, true);
+            Habbo.UpdatePixels(PixelReward, true);
             Habbo.GetConnection().GetClient().GetMessageHandler().GetAchievementScore();
 
             ServerMessage Message = new ServerMessage(437);
@@ -236,7 +239,7 @@ namespace DuckEmulator.HabboHotel.Outside.Achievements
             Message.AppendInt32(2052);
             Message.AppendStringWithBreak(Achievement.BadgeCode + Level); // BadgeCode
             Message.AppendInt32(10);
-            Message.AppendInt32(Achievement.PixelReward); // teh pixel reward
+            Message.AppendInt32(PixelReward); // teh pixel reward
             Message.AppendBoolean(false);
             Message.AppendInt32(10);
             Message.AppendInt32(368);

@@ -120,6 +120,7 @@ namespace DuckEmulator.HabboHotel.Outside.Catalogue
                     Message.AppendStringWithBreak(LayoutTeaser);
                     Message.AppendInt32(2);
                     Message.AppendStringWithBreak(Text1);
+                    Message.AppendStringWithBreak(TextDetails);
                     break;
 
                 // The extra strings here are fixed: the colours and the credits link text are the

@@ -161,7 +161,7 @@ namespace DuckEmulator.HabboHotel.Outside.Furniture
                 Message.AppendStringWithBreak(Convert.ToString(Id));
                 Message.AppendUInt(GetBaseItem().SpriteId);
                 Message.AppendStringWithBreak(WallPos);
-                Message.AppendStringWithBreak(GetBaseItem().Type.ToLower() == "postit" ? ExtraData.Split(' ')[0] : ExtraData);
+                Message.AppendStringWithBreak(GetBaseItem().InteractionType.ToLower() == "postit" ? ExtraData.Split(' ')[0] : ExtraData);
             }
 
             Message.AppendBoolean(false);

@@ -117,15 +117,18 @@ namespace DuckEmulator.HabboHotel.Outside.Habbos
                 LoginDay = DateTime.Now.DayOfYear;
                 DuckEnvironment.AchievementManager.UpdateAchievement(this, 3);
             }
-            // Uses day of year only, so crossing from 31 December to 1 January gives a negative
-            // difference, and the streak neither grows nor resets.
-            if (DateTime.Now.DayOfYear - LoginDay == 1)
+            // Only the day of year is kept, so a login day later in the year than today was last
+            // year: 31 December to 1 January gives 1.
+            int Days = DateTime.Now.DayOfYear - LoginDay;
+            if (Days < 0)
+                Days += new DateTime(DateTime.Now.Year - 1, 12, 31).DayOfYear;
+            if (Days == 1)
             {
                 FollowingLogins++;
                 DuckEnvironment.AchievementManager.UpdateAchievement(this, 3);
                 LoginDay = DateTime.Now.DayOfYear;
             }
-            else if (DateTime.Now.DayOfYear - LoginDay > 1)
+            else if (Days > 1)
             {
                 FollowingLogins = 1;
                 DuckEnvironment.AchievementManager.UpdateAchievement(this, 3);

@@ -324,7 +324,7 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
             }
 
             // LOAD ROOM AUTH - MAX USER LIMIT CHECK
-            if (Room.UserCount >= 25)
+            if (Room.UserCount >= Room.MaxUsers && !Room.RoomEngine.HasRights(GetClient().GetHabbo(), true) && GetClient().GetHabbo().Rank <= 1)
             {
                 GetResponse().Init(224);
                 GetResponse().AppendBoolean(true);
@@ -362,6 +362,8 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
                                     user.GetClient().GetConnection().SendResponse(message);
                         }
 
+                        // Only an answer at the doorbell (AnswerDoorbell) lets this member load the room.
+                        GetClient().GetHabbo().LoadingRoom = 0;
                         return;
 
                     case 2: // PASSWORD PROTECT
@@ -372,6 +374,7 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
                             SendResponse();
                             GetResponse().Init(18);
                             SendResponse();
+                            GetClient().GetHabbo().LoadingRoom = 0;
                             return;
                         }
                         break;
@@ -450,7 +453,7 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
                 return;
             }
 
-            GetClient().GetHabbo().GetRoomUser().Whisper(User, DuckEnvironment.CleanInjections(toSay.Replace(toSay.Split(' ')[0] + " ", "")));
+            GetClient().GetHabbo().GetRoomUser().Whisper(User, DuckEnvironment.CleanInjections(toSay.Substring(toSay.IndexOf(' ') + 1)));
         }
 
         internal void RespectUser()
@@ -637,7 +640,7 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
             if (GetClient().GetHabbo().GetCurrentRoom().RoomEngine.HasRights(GetClient().GetHabbo(), true))
                 return;
 
-            uint roomId = Request.PopWiredUInt();
+            uint roomId = GetClient().GetHabbo().CurrentRoomId;
 
             if (GetClient().GetHabbo().RatedRooms.Contains(roomId))
                 return;
@@ -733,7 +736,7 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
             int userCount = Request.PopWiredInt32();
             int category = Request.PopWiredInt32();
 
-            if (GetClient().GetHabbo().Rank < DuckEnvironment.NavigatorManager.PrivateCats[category].MinRank)
+            if (!DuckEnvironment.NavigatorManager.PrivateCats.ContainsKey(category) || GetClient().GetHabbo().Rank < DuckEnvironment.NavigatorManager.PrivateCats[category].MinRank)
                 category = 0;
 
             int tagCount = Request.PopWiredInt32();
@@ -797,10 +800,10 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
             _room.RoomEngine.UpdateVar("max_users", userCount);
             _room.RoomEngine.UpdateVar("category", category);
             string _tags = "";
-            foreach (string t in tags)
+            for (int i = 0; i < tags.Count; i++)
             {
-                _tags += t;
-                if (Array.IndexOf(tags.ToArray(), t) < tagCount - 1)
+                _tags += tags[i];
+                if (i < tagCount - 1)
                     _tags += ",";
             }
 
@@ -1069,21 +1072,6 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
                 if (item.GetBaseItem().Id == _furni.GetBaseItem().Id)
                     placedItems++;
 
-            // ICETAG CUBE DEFINE
-            if (_furni.GetBaseItem().SpriteName.ToLower() == "es_skating_ice")
-            {
-                GetClient().GetHabbo().IceTagPerks += 1;
-                GetClient().GetHabbo().UpdateVariable("icetag_perks", GetClient().GetHabbo().IceTagPerks);
-                DuckEnvironment.AchievementManager.UpdateAchievement(GetClient().GetHabbo(), 122);
-            }
-
-            if (!(placedItems > 0))
-            {
-                GetClient().GetHabbo().FurniCountUnsigned++;
-                GetClient().GetHabbo().UpdateVariable("furni_count_unsigned", GetClient().GetHabbo().FurniCountUnsigned);
-                DuckEnvironment.AchievementManager.UpdateAchievement(GetClient().GetHabbo(), 126); // Only unique item
-            }
-
             if (isWallItem)
             {
                 string Pos = GetClient().GetHabbo().GetCurrentRoom().WallPositionCheck(":" + Furni.Split(':')[1]);
@@ -1098,6 +1086,8 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
 
                 if (GetClient().GetHabbo().GetCurrentRoom().SetWallItem(_furni, Pos))
                     GetClient().GetHabbo().GetInventory().RemoveFurni(itemID);
+                else
+                    return;
             }
             else
             {
@@ -1107,8 +1097,25 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
 
                 if (GetClient().GetHabbo().GetCurrentRoom().SetFloorItem(_furni, x, y, r, true))
                     GetClient().GetHabbo().GetInventory().RemoveFurni(itemID);
+                else
+                    return;
             }
 
+            // Counted only once the item stands in the room, so a refused placement counts nothing.
+            // ICETAG CUBE DEFINE
+            if (_furni.GetBaseItem().SpriteName.ToLower() == "es_skating_ice")
+            {
+                GetClient().GetHabbo().IceTagPerks += 1;
+                GetClient().GetHabbo().UpdateVariable("icetag_perks", GetClient().GetHabbo().IceTagPerks);
+                DuckEnvironment.AchievementManager.UpdateAchievement(GetClient().GetHabbo(), 122);
+            }
+
+            if (!(placedItems > 0))
+            {
+                GetClient().GetHabbo().FurniCountUnsigned++;
+                GetClient().GetHabbo().UpdateVariable("furni_count_unsigned", GetClient().GetHabbo().FurniCountUnsigned);
+                DuckEnvironment.AchievementManager.UpdateAchievement(GetClient().GetHabbo(), 126); // Only unique item
+            }
 
             GetClient().GetHabbo().FurniCount++;
 
@@ -1175,6 +1182,9 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
 
         internal void TriggerItem()
         {
+            if (!GetClient().GetHabbo().InRoom)
+                return;
+
             uint itemid = Request.PopWiredUInt();
             Furni _furni = GetClient().GetHabbo().GetCurrentRoom().RoomEngine.GetFurni(itemid);
 
@@ -1212,7 +1222,7 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
                 return;
             }
 
-            GetClient().GetHabbo().GetCurrentRoom().SetWallItem(_furni, posData);
+            GetClient().GetHabbo().GetCurrentRoom().SetWallItem(_furni, pos);
         }
 
         internal void UpdateRoomEffect()
@@ -1344,6 +1354,7 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
 
             if (b)
             {
+                userClient.GetHabbo().LoadingRoom = room.Id;
                 userClient.GetMessageHandler().GetResponse().Init(41);
                 userClient.GetMessageHandler().SendResponse();
             }

@@ -103,10 +103,9 @@ namespace DuckEmulator.HabboHotel.Outside.Navigator
         internal ServerMessage SerializePublicRooms()
         {
             ServerMessage Response = new ServerMessage(450);
-            // The count covers every category plus every public room, so a room whose category
-            // matches no loaded category and is not 0 is counted but never written, and the client
-            // reads a short list.
-            Response.AppendInt32(PublicCats.Count + PublicRooms.Count);
+            // The count covers every category plus every public room that is written: those of a
+            // loaded category and those of category 0.
+            Response.AppendInt32(PublicCats.Count + PublicRooms.Values.Count(Room => Room.Category == 0 || PublicCats.ContainsKey(Room.Category)));
 
             foreach (PublicCat Cat in PublicCats.Values.ToList())
             {

@@ -1017,8 +1017,8 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
             Effects = new SecurityDictionary<uint,uint>();
         }
         /// <summary>
-        /// A room with no awake users gains one idle tick per call and unloads at 6 ticks, or at
-        /// once when empty.
+        /// A room with no awake users gains one idle tick per call and unloads at 6 ticks in a row,
+        /// or at once when empty; an awake user starts the count over.
         /// </summary>
         internal void CheckUsers()
         {
@@ -1044,6 +1044,10 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
                 {
                     DuckEnvironment.RoomManager.UnloadRoom(this.Id);
                 }   
+            }
+            else
+            {
+                IdleTime = 0;
             }
         }
         /// <summary>

@@ -36,14 +36,13 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
         }
 
         /// <summary>
-        /// Writes the owner's live data, so that owner must still be online when this is called;
-        /// GetClient is looked up again for each field.
+        /// Writes the owner and the event's own room, whether or not the owner is online or in it.
         /// </summary>
         internal void Serialize(ServerMessage Message)
         {
-            Message.AppendStringWithBreak(GetClient().GetHabbo().Id.ToString());
-            Message.AppendStringWithBreak(GetClient().GetHabbo().CurrentRoomId.ToString());
-            Message.AppendStringWithBreak(GetClient().GetHabbo().Username);
+            Message.AppendStringWithBreak(this.HabboId.ToString());
+            Message.AppendStringWithBreak(this.RoomId.ToString());
+            Message.AppendStringWithBreak(GetRoom().Owner);
             Message.AppendInt32(this.Category);
             Message.AppendStringWithBreak(this.Name);
             Message.AppendStringWithBreak(this.Description);

@@ -33,14 +33,14 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
 
         /// <summary>
         /// LF characters are dropped first so each CRLF leaves a single CR to split on; "xx\r\nxx"
-        /// gives two rows. A trailing CR adds an empty last row, counted in MaxY.
+        /// gives two rows. Empty rows, such as after a trailing CR, are not rows of the map.
         /// </summary>
         internal void Setup()
         {
             Lines = new List<string>();
 
             this.RawMap = this.RawMap.Replace(Convert.ToChar(10).ToString(), "");
-            this.RawMap.Split("\r\n".ToCharArray()).ToList().ForEach(Lines.Add);
+            this.RawMap.Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).ToList().ForEach(Lines.Add);
 
             // Width comes from the first row; every row must be at least this long or Serialize's
             // Substring throws.

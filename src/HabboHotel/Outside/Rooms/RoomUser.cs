@@ -381,17 +381,23 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
 
             // A walk is already running. The next step is taken now, the rest of the path is
             // cleared so the loop ends, and then the method blocks until the old task finishes.
-            // Without this, two walking tasks would move the same user.
-            if (WalkingTask != null && Path.Count > 1)
+            // Without this, two walking tasks would move the same user. The step is taken under
+            // the lock that the walking task steps under, and the task is read once, because the
+            // task clears the field when it ends.
+            Task Walking = WalkingTask;
+            if (Walking != null && Path.Count > 1)
             {
-                IntervalWalking(Path[0]);
-                Path = new List<PathFinderNode>();
-                WalkingTask.Wait();
+                lock (this)
+                {
+                    IntervalWalking(Path[0]);
+                    Path = new List<PathFinderNode>();
+                }
+                Walking.Wait();
             }
 
-            if (WalkingTask != null && Path.Count <= 1)
+            if (Walking != null && Path.Count <= 1)
             {
-                WalkingTask.Wait();
+                Walking.Wait();
             }
 
             GoalX = X;
@@ -447,13 +453,18 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
         internal void ProgressWalking()
         {
             // One loop pass per tile. IntervalWalking takes the node off the path, which is what
-            // ends the loop. The 500 ms wait sets the walking speed.
-            while (Path.Count > 0)
+            // ends the loop, as does leaving the room. The 500 ms wait sets the walking speed.
+            while (Path.Count > 0 && GetRoom() != null)
             {
-                IntervalWalking(Path[0]);
-                IsWalking = true;
-                UpdateStatus();
-                SetTile();
+                lock (this)
+                {
+                    if (Path.Count == 0)
+                        break;
+                    IntervalWalking(Path[0]);
+                    IsWalking = true;
+                    UpdateStatus();
+                    SetTile();
+                }
                 WalkingTask.Wait(500);
 
                 // At the goal the "mv" status is removed so clients stop animating the walk.
@@ -490,8 +501,7 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
         /// <param name="Node">The node.</param>
         internal void IntervalWalking(PathFinderNode Node)
         {
-            // Returns without removing the node when the room is gone. ProgressWalking then keeps
-            // looping on the same node every 500 ms.
+            // Returns without removing the node when the room is gone; ProgressWalking then stops.
             if (Path == null || Path.Count <= 0 || GetRoom() == null)
                 return;
 

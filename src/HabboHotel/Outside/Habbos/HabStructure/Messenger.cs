@@ -143,8 +143,6 @@ namespace DuckEmulator.HabboHotel.Outside.Habbos.HabStructure
                 if (Buddy.Online)
                 {
                     UpdateBuddy = new ServerMessage(13);
-                    // The details sent are the ones captured in the constructor, so a later motto
-                    // change is not shown here.
                     OwnBuddyDetails.SerializeUpdates(UpdateBuddy);
                     Buddy.SendResponse(UpdateBuddy);
                 }
@@ -171,6 +169,7 @@ namespace DuckEmulator.HabboHotel.Outside.Habbos.HabStructure
         internal void UpdateStatus()
         {
             ServerMessage UpdateBuddy;
+            OwnBuddyDetails.Motto = Habbo.Motto;
             foreach (Buddy Buddy in Buddies.Values.ToList())
             {
                 if (Buddy.Online)
@@ -270,8 +269,8 @@ namespace DuckEmulator.HabboHotel.Outside.Habbos.HabStructure
             }
 
             // Neither a request made to this player by that user nor one this player already sent
-            // to that user is stored a second time.
-            if (HasRequest(UID))
+            // to that user is stored a second time, and a friend is not asked again.
+            if (HasRequest(UID) || HasBuddy(UID))
                 return;
 
             using (IQueryAdapter adapter = DuckEnvironment.GetAdapter())

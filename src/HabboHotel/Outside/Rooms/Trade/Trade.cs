@@ -172,10 +172,11 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms.Trade
             this.Sender.SendResponse(SerializeItems());
             this.Receiver.SendResponse(SerializeItems());
 
-            // Any change to the offers clears both acceptances, so neither side confirms an offer
-            // that has changed.
+            // Any change to the offers clears both acceptances and the verification, so neither
+            // side confirms an offer that has changed.
             this.Sender.HasAccepted = false;
             this.Receiver.HasAccepted = false;
+            this.HasVerifed = false;
         }
 
         internal void AcceptTrade(uint HabboId, bool State)

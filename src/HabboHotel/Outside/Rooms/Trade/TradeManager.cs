@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using DuckEmulator.Security;
 
 namespace DuckEmulator.HabboHotel.Outside.Rooms.Trade
 {
@@ -11,7 +12,7 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms.Trade
         private uint TradeId = 0;
         private readonly object _lock = new object();
 
-        internal Dictionary<uint, Trade> ActiveTrades;
+        internal SecurityDictionary<uint, Trade> ActiveTrades;
 
         internal uint GetTradeId()
         {
@@ -24,14 +25,14 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms.Trade
 
         internal TradeManager()
         {
-            ActiveTrades = new Dictionary<uint, Trade>();
+            ActiveTrades = new SecurityDictionary<uint, Trade>();
         }
 
         internal Trade CreateTrade(uint Sender, uint Receiver)
         {
             Trade Trade = new Trade(GetTradeId(), Sender, Receiver);
-            // Dictionary.Add is not locked, so calls from several threads can collide, although
-            // the id itself is unique.
+            // The dictionary locks each call, so trades started on several threads at once
+            // each get their own id and entry.
             ActiveTrades.Add(Trade.Id, Trade);
             return Trade;
         }
