@@ -120,8 +120,8 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
             RequestHandlers[72] = UpdateTrade;    //TradeAccept
             RequestHandlers[405] = UpdateTrade;    //WalletPledge
             RequestHandlers[70] = CancelTrade;    //TradeCancel
-            RequestHandlers[69] = AcceptPremair;    //TradeConfirm
-            RequestHandlers[402] = AcceptPremair;    //WalletConfirm
+            RequestHandlers[69] = AcceptTrade;    //TradeConfirm
+            RequestHandlers[402] = AcceptTrade;    //WalletConfirm
             RequestHandlers[392] = TriggerItem;    //ApplyECardTarget
             RequestHandlers[393] = TriggerItem;    //ApplyECardTarget
             RequestHandlers[56] = Whisper;
@@ -182,7 +182,7 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
             RequestHandlers[391] = EnterFlat;
             RequestHandlers[434] = GetOwnRooms;
 
-            RequestHandlers[370] = GetAchievementManager;
+            RequestHandlers[370] = GetAchievements;
 
             RequestHandlers[12] = InitMessenger;
             RequestHandlers[41] = SearchMessenger;
@@ -473,11 +473,11 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
             GetClient().GetHabbo().DailyRespect--;
             GetClient().GetHabbo().RespectGiven++;
 
-            ServerMessage r = new ServerMessage(440);
-            r.AppendUInt(User.Habbo.Id);
-            r.AppendInt32(User.GetClient().GetHabbo().Respect);
+            ServerMessage respectMessage = new ServerMessage(440);
+            respectMessage.AppendUInt(User.Habbo.Id);
+            respectMessage.AppendInt32(User.GetClient().GetHabbo().Respect);
 
-            GetClient().GetHabbo().GetCurrentRoom().BroadcastResponse(r);
+            GetClient().GetHabbo().GetCurrentRoom().BroadcastResponse(respectMessage);
             DuckEnvironment.AchievementManager.UpdateAchievement(User.GetClient().GetHabbo(), 109);
             DuckEnvironment.AchievementManager.UpdateAchievement(GetClient().GetHabbo(), 108);
 
@@ -786,12 +786,12 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
             GetResponse().AppendUInt(_room.Id);
             SendResponse();
 
-            ServerMessage wallItemsVisible = new ServerMessage(472);
-            wallItemsVisible.AppendBoolean(hideWalls);
-            wallItemsVisible.AppendInt32(wallType);
-            wallItemsVisible.AppendInt32(floorType);
+            ServerMessage wallSettings = new ServerMessage(472);
+            wallSettings.AppendBoolean(hideWalls);
+            wallSettings.AppendInt32(wallType);
+            wallSettings.AppendInt32(floorType);
 
-            _room.BroadcastResponse(wallItemsVisible);
+            _room.BroadcastResponse(wallSettings);
 
             _room.RoomEngine.UpdateVar("name", name, true);
             _room.RoomEngine.UpdateVar("description", description, true);
@@ -874,19 +874,19 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
             if (fgcol < 0 || fgcol > 11)
                 return;
 
-            StringBuilder v = new StringBuilder();
-            int v2 = 0;
+            StringBuilder iconItems = new StringBuilder();
+            int itemCount = 0;
             foreach (KeyValuePair<int, int> kvPair in items)
             {
-                if (v2 > 0)
-                    v.Append("|");
+                if (itemCount > 0)
+                    iconItems.Append("|");
 
-                v.Append(kvPair.Key + "," + kvPair.Value);
+                iconItems.Append(kvPair.Key + "," + kvPair.Value);
 
-                v2++;
+                itemCount++;
             }
 
-            room.Icon = new RoomIcon(room.Id, fgcol, bgcol, v.ToString());
+            room.Icon = new RoomIcon(room.Id, fgcol, bgcol, iconItems.ToString());
 
             GetResponse().Init(457);
             GetResponse().AppendUInt(room.Id);
@@ -904,7 +904,7 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
 
             room.RoomEngine.UpdateVar("icon_background", bgcol);
             room.RoomEngine.UpdateVar("icon_foreground", fgcol);
-            room.RoomEngine.UpdateVar("icon_items", v.ToString());
+            room.RoomEngine.UpdateVar("icon_items", iconItems.ToString());
 
             return;
         }
@@ -976,14 +976,14 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
             if (!GetClient().GetHabbo().InRoom)
                 return;
 
-            uint user = Request.PopWiredUInt();
+            uint userId = Request.PopWiredUInt();
 
-            RoomUser _user = GetClient().GetHabbo().GetCurrentRoom().RoomEngine.GetUserByHabboId(user);
+            RoomUser _user = GetClient().GetHabbo().GetCurrentRoom().RoomEngine.GetUserByHabboId(userId);
             if (_user == null)
                 return;
 
             GetResponse().Init(228);
-            GetResponse().AppendUInt(user);
+            GetResponse().AppendUInt(userId);
             GetResponse().AppendInt32(_user.GetClient().GetHabbo().GetBadgeTable().GetEquiped().Count);
             foreach (Badge t in _user.GetClient().GetHabbo().GetBadgeTable().GetEquiped())
             {
@@ -1001,14 +1001,14 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
             if (!GetClient().GetHabbo().InRoom)
                 return;
 
-            uint user = Request.PopWiredUInt();
+            uint userId = Request.PopWiredUInt();
 
-            RoomUser _user = GetClient().GetHabbo().GetCurrentRoom().RoomEngine.GetUserByHabboId(user);
+            RoomUser _user = GetClient().GetHabbo().GetCurrentRoom().RoomEngine.GetUserByHabboId(userId);
             if (_user == null)
                 return;
 
             GetResponse().Init(350);
-            GetResponse().AppendUInt(user);
+            GetResponse().AppendUInt(userId);
             GetResponse().AppendInt32(_user.GetClient().GetHabbo().Tags.Count);
             _user.GetClient().GetHabbo().Tags.ToList().ForEach(GetResponse().AppendStringWithBreak);
             SendResponse();
@@ -1055,10 +1055,10 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
             if (!GetClient().GetHabbo().GetCurrentRoom().RoomEngine.HasRights(GetClient().GetHabbo(), true))
                 return;
 
-            string Furni = Request.PopFixedString();
+            string furniData = Request.PopFixedString();
 
-            bool isWallItem = Furni.Split(' ')[1].StartsWith(":");
-            uint itemID = Convert.ToUInt32(Furni.Split(' ')[0]);
+            bool isWallItem = furniData.Split(' ')[1].StartsWith(":");
+            uint itemID = Convert.ToUInt32(furniData.Split(' ')[0]);
 
             Furni _furni = GetClient().GetHabbo().GetInventory().GetFurni(itemID);
 
@@ -1074,7 +1074,7 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
 
             if (isWallItem)
             {
-                string Pos = GetClient().GetHabbo().GetCurrentRoom().WallPositionCheck(":" + Furni.Split(':')[1]);
+                string Pos = GetClient().GetHabbo().GetCurrentRoom().WallPositionCheck(":" + furniData.Split(':')[1]);
 
                 if (Pos == null)
                 {
@@ -1091,11 +1091,11 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
             }
             else
             {
-                int x = Convert.ToInt32(Furni.Split(' ')[1]);
-                int y = Convert.ToInt32(Furni.Split(' ')[2]);
-                int r = Convert.ToInt32(Furni.Split(' ')[3]);
+                int x = Convert.ToInt32(furniData.Split(' ')[1]);
+                int y = Convert.ToInt32(furniData.Split(' ')[2]);
+                int rotation = Convert.ToInt32(furniData.Split(' ')[3]);
 
-                if (GetClient().GetHabbo().GetCurrentRoom().SetFloorItem(_furni, x, y, r, true))
+                if (GetClient().GetHabbo().GetCurrentRoom().SetFloorItem(_furni, x, y, rotation, true))
                     GetClient().GetHabbo().GetInventory().RemoveFurni(itemID);
                 else
                     return;
@@ -1285,13 +1285,13 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
             if (GetClient().GetHabbo().GetRoomUser().IsTrading)
                 return;
 
-            uint habboId = Request.PopWiredUInt();
-            RoomUser User1 = GetClient().GetHabbo().GetCurrentRoom().RoomEngine.GetUser(habboId);
+            uint virtualId = Request.PopWiredUInt();
+            RoomUser partner = GetClient().GetHabbo().GetCurrentRoom().RoomEngine.GetUser(virtualId);
 
-            if (User1 == null || User1.IsTrading)
+            if (partner == null || partner.IsTrading)
                 return;
 
-            Trade Trade = DuckEnvironment.TradeManager.CreateTrade(GetClient().GetHabbo().Id, User1.GetClient().GetHabbo().Id);
+            Trade Trade = DuckEnvironment.TradeManager.CreateTrade(GetClient().GetHabbo().Id, partner.GetClient().GetHabbo().Id);
             Trade.StartTrade();
         }
 
@@ -1326,7 +1326,7 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
             _trade.StopTrade(GetClient().GetHabbo().Id);
         }
 
-        internal void AcceptPremair()
+        internal void AcceptTrade()
         {
             Trade _trade = DuckEnvironment.TradeManager.GetTradeByHabbo(GetClient().GetHabbo().Id);
             if (_trade == null)
@@ -1342,17 +1342,17 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
             if (room == null || !room.RoomEngine.HasRights(GetClient().GetHabbo(), false))
                 return;
 
-            string nName = Request.PopFixedString();
+            string username = Request.PopFixedString();
             byte[] accept = Request.ReadBytes(1);
 
-            Client userClient = DuckEnvironment.ClientManager.GetClientByHabboId(DuckEnvironment.ClientManager.GetIdByUsername(nName));
+            Client userClient = DuckEnvironment.ClientManager.GetClientByHabboId(DuckEnvironment.ClientManager.GetIdByUsername(username));
 
             if (userClient == null)
                 return;
 
-            bool b = accept[0] == Convert.ToByte(65);
+            bool accepted = accept[0] == 65;
 
-            if (b)
+            if (accepted)
             {
                 userClient.GetHabbo().LoadingRoom = room.Id;
                 userClient.GetMessageHandler().GetResponse().Init(41);
@@ -1396,7 +1396,7 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
         internal void GetBalance()
         {
             GetResponse().Init(6);
-            GetResponse().AppendStringWithBreak(Convert.ToDouble(GetClient().GetHabbo().Credits) + "");
+            GetResponse().AppendStringWithBreak(GetClient().GetHabbo().Credits + "");
             SendResponse();
 
             GetResponse().Init(628);
@@ -1408,7 +1408,7 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
         #endregion
 
         #region Messenger
-        internal void GetAchievementManager()
+        internal void GetAchievements()
         {
             GetClient().GetConnection().SendResponse(DuckEnvironment.AchievementManager.Serialize(GetClient().GetHabbo()));
         }
@@ -1685,38 +1685,38 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
             if (petId < 0)
                 return;
 
-            int blacktotal = 0;
+            int raceCount = 0;
             GetResponse().Init(827);
             if (petId == 0)//Horse
-                blacktotal = 25;
+                raceCount = 25;
             else if (petId == 1)//Cat
-                blacktotal = 25;
+                raceCount = 25;
             else if (petId == 2)//Terrier
-                blacktotal = 12;
+                raceCount = 12;
             else if (petId == 3)//Bear
-                blacktotal = 7;
+                raceCount = 7;
             else if (petId == 4)//Pig
-                blacktotal = 4;
+                raceCount = 4;
             else if (petId == 5)//Lion
-                blacktotal = 7;
+                raceCount = 7;
             else if (petId == 6)//Rhino
-                blacktotal = 13;
+                raceCount = 13;
             else if (petId == 7)//Spider
-                blacktotal = 8;
+                raceCount = 8;
             else if (petId == 8)//Turtle
-                blacktotal = 13;
+                raceCount = 13;
             else if (petId == 9)//ChicK
-                blacktotal = 9;
+                raceCount = 9;
             else if (petId == 10)//Frog
-                blacktotal = 0;
+                raceCount = 0;
             else if (petId == 11)//Drag
-                blacktotal = 13;
+                raceCount = 13;
             else if (petId == 12)//Monkey
-                blacktotal = 6;
+                raceCount = 6;
 
             GetResponse().AppendStringWithBreak("a0 pet" + petId);
-            GetResponse().AppendInt32(blacktotal);
-            for (int i = 0; i < blacktotal; i++)
+            GetResponse().AppendInt32(raceCount);
+            for (int i = 0; i < raceCount; i++)
             {
                 GetResponse().AppendInt32(petId);
                 GetResponse().AppendInt32(i);
@@ -1741,10 +1741,10 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
 
         internal void Chat()
         {
-            uint Buddy = Request.PopWiredUInt();
+            uint buddyId = Request.PopWiredUInt();
             string message = DuckEnvironment.CleanInjections(Request.PopFixedString());
 
-            GetClient().GetHabbo().GetMessenger().ChatTo(Buddy, message);
+            GetClient().GetHabbo().GetMessenger().ChatTo(buddyId, message);
         }
 
         internal void InviteForFollow()
@@ -1752,10 +1752,10 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
             int Total = Request.PopWiredInt32();
             for (int i = 0; i < Total; i++)
             {
-                uint uToFollow = Request.PopWiredUInt();
+                uint buddyId = Request.PopWiredUInt();
                 string msg = DuckEnvironment.CleanInjections(Request.PopFixedString());
 
-                GetClient().GetHabbo().GetMessenger().SendFollow(uToFollow, msg);
+                GetClient().GetHabbo().GetMessenger().SendFollow(buddyId, msg);
             }
         }
 
@@ -1768,9 +1768,9 @@ namespace DuckEmulator.HabboHotel.Outside.Messages
 
         internal void ReqFriendFromConsole()
         {
-            string User = Request.PopFixedString();
+            string username = Request.PopFixedString();
 
-            GetClient().GetHabbo().GetMessenger().RequestUser(User);
+            GetClient().GetHabbo().GetMessenger().RequestUser(username);
 
             if (GetClient().GetHabbo().ProgressQuest == 12U)
                 DuckEnvironment.QuestManager.UpdateQuest(GetClient().GetHabbo());
