@@ -341,8 +341,7 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
             Message.AppendInt32(Tags.Count);
             foreach (string Tag in Tags)
             {
-                string _Tag = Tag;
-                Message.AppendStringWithBreak(_Tag);
+                Message.AppendStringWithBreak(Tag);
             }
 
 
@@ -364,8 +363,7 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
                 Message.AppendInt32(Event.Tags.Count);
                 foreach (string Tag in Event.Tags)
                 {
-                    string _Tag = Tag;
-                    Message.AppendStringWithBreak(_Tag);
+                    Message.AppendStringWithBreak(Tag);
                 }
             }
             Icon.Serialize(Message);
@@ -386,7 +384,7 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
         internal ServerMessage SerializeReliativeMap()
         {
             ServerMessage Message = new ServerMessage(31);
-            RoomModel.SerializeRe(Message);
+            RoomModel.SerializeRelative(Message);
             return Message;
         }
         internal ServerMessage SerializeAlternativeMap()
@@ -461,10 +459,10 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
                 MessageHandler.SendResponse(RoomEffect);
             }
 
-            ServerMessage RoomEffect1 = new ServerMessage(46);
-            RoomEffect1.AppendStringWithBreak("landscape");
-            RoomEffect1.AppendStringWithBreak(Landscape);
-            MessageHandler.SendResponse(RoomEffect1);
+            ServerMessage LandscapeEffect = new ServerMessage(46);
+            LandscapeEffect.AppendStringWithBreak("landscape");
+            LandscapeEffect.AppendStringWithBreak(Landscape);
+            MessageHandler.SendResponse(LandscapeEffect);
 
             ServerMessage RoomReady = new ServerMessage(69);
             RoomReady.AppendStringWithBreak(Model);
@@ -525,10 +523,10 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
                 }
                 if (User.Asleep)
                 {
-                    ServerMessage Dance = new ServerMessage(486);
-                    Dance.AppendUInt(User.VirtualId);
-                    Dance.AppendBoolean(true);
-                    MessageHandler.SendResponse(Dance);
+                    ServerMessage Sleeping = new ServerMessage(486);
+                    Sleeping.AppendUInt(User.VirtualId);
+                    Sleeping.AppendBoolean(true);
+                    MessageHandler.SendResponse(Sleeping);
                 }
                 if (User.GetClient() != null && User.GetClient().GetHabbo() != null)
                 {
@@ -536,10 +534,10 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
                     {
                         if (User.GetClient().GetHabbo().GetEffectsTable().CurrentEffectId != 0)
                         {
-                            ServerMessage Dance = new ServerMessage(485);
-                            Dance.AppendUInt(User.VirtualId);
-                            Dance.AppendUInt(User.GetClient().GetHabbo().GetEffectsTable().CurrentEffectId);
-                            MessageHandler.SendResponse(Dance);
+                            ServerMessage EffectMessage = new ServerMessage(485);
+                            EffectMessage.AppendUInt(User.VirtualId);
+                            EffectMessage.AppendUInt(User.GetClient().GetHabbo().GetEffectsTable().CurrentEffectId);
+                            MessageHandler.SendResponse(EffectMessage);
                         }
                     }
                 }
@@ -562,29 +560,29 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
 
             // Null when this Habbo is already in the room; then the second effect message is
             // skipped.
-            RoomUser User1 = AddUserToRoom(MessageHandler.GetClient().GetHabbo());
-            if (User1 != null)
+            RoomUser NewUser = AddUserToRoom(MessageHandler.GetClient().GetHabbo());
+            if (NewUser != null)
             {
-                if (User1.GetClient() != null && User1.GetClient().GetHabbo() != null)
+                if (NewUser.GetClient() != null && NewUser.GetClient().GetHabbo() != null)
                 {
-                    if (User1.GetClient().GetHabbo().GetEffectsTable() != null)
+                    if (NewUser.GetClient().GetHabbo().GetEffectsTable() != null)
                     {
-                        if (User1.GetClient().GetHabbo().GetEffectsTable().CurrentEffectId != 0)
+                        if (NewUser.GetClient().GetHabbo().GetEffectsTable().CurrentEffectId != 0)
                         {
-                            ServerMessage Dance = new ServerMessage(485);
-                            Dance.AppendUInt(User1.VirtualId);
-                            Dance.AppendUInt(User1.GetClient().GetHabbo().GetEffectsTable().CurrentEffectId);
-                            MessageHandler.SendResponse(Dance);
+                            ServerMessage EffectMessage = new ServerMessage(485);
+                            EffectMessage.AppendUInt(NewUser.VirtualId);
+                            EffectMessage.AppendUInt(NewUser.GetClient().GetHabbo().GetEffectsTable().CurrentEffectId);
+                            MessageHandler.SendResponse(EffectMessage);
                         }
                     }
                 }
             }
 
-            ServerMessage Heightmap = new ServerMessage(472);
-            Heightmap.AppendBoolean(this.HideWalls);
-            Heightmap.AppendInt32(this.WallType);
-            Heightmap.AppendInt32(this.FloorType);
-            MessageHandler.SendResponse(Heightmap);
+            ServerMessage WallSettings = new ServerMessage(472);
+            WallSettings.AppendBoolean(this.HideWalls);
+            WallSettings.AppendInt32(this.WallType);
+            WallSettings.AppendInt32(this.FloorType);
+            MessageHandler.SendResponse(WallSettings);
 
 
             ServerMessage RoomRights = new ServerMessage(471);
@@ -760,17 +758,15 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
             {
                 foreach (AffectedTile Tile in Block.Values.ToList())
                 {
-                    AffectedTile affectedTile = Tile;
-                    if (affectedTile.X < 0 || affectedTile.Y < 0 || affectedTile.X >= RoomModel.MaxX || affectedTile.Y >= RoomModel.MaxY)
+                    if (Tile.X < 0 || Tile.Y < 0 || Tile.X >= RoomModel.MaxX || Tile.Y >= RoomModel.MaxY)
                         return false;
-                    List<Furni> tileFurnis = GetFurnisOnTile(affectedTile.X, affectedTile.Y);
+                    List<Furni> tileFurnis = GetFurnisOnTile(Tile.X, Tile.Y);
                     if (tileFurnis.Count > 0)
                         foreach (Furni tileFurni in tileFurnis)
                         {
-                            Furni Other = tileFurni;
-                            if (Other.Id != Furni.Id)
+                            if (tileFurni.Id != Furni.Id)
                             {
-                                if (!Other.GetBaseItem().CanStack)
+                                if (!tileFurni.GetBaseItem().CanStack)
                                     return false;
                             }
                         }
@@ -781,10 +777,9 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
             if (Furnis.Count > 0)
                 foreach (Furni Existing in Furnis)
                 {
-                    Furni Other = Existing;
-                    if (Other.Id != Furni.Id)
+                    if (Existing.Id != Furni.Id)
                     {
-                        if (!Other.GetBaseItem().CanStack)
+                        if (!Existing.GetBaseItem().CanStack)
                             return false;
                     }
                 }
@@ -839,19 +834,19 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
             }
             if (Furni.IsWallItem)
             {
-                ServerMessage Response5 = new ServerMessage(84);
-                Response5.AppendRawUInt(Furni.Id);
-                Response5.AppendStringWithBreak("");
-                Response5.AppendBoolean(false);
-                BroadcastResponse(Response5);
+                ServerMessage Response = new ServerMessage(84);
+                Response.AppendRawUInt(Furni.Id);
+                Response.AppendStringWithBreak("");
+                Response.AppendBoolean(false);
+                BroadcastResponse(Response);
             }
             else if (Furni.IsFloorItem)
             {
-                ServerMessage Response5 = new ServerMessage(94);
-                Response5.AppendRawUInt(Furni.Id);
-                Response5.AppendStringWithBreak("");
-                Response5.AppendBoolean(false);
-                BroadcastResponse(Response5);
+                ServerMessage Response = new ServerMessage(94);
+                Response.AppendRawUInt(Furni.Id);
+                Response.AppendStringWithBreak("");
+                Response.AppendBoolean(false);
+                BroadcastResponse(Response);
             }
             RoomEngine.Items.Remove(FurniId);
             if (Furni.IsFloorItem)

@@ -102,13 +102,13 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
             }
         }
 
-        internal void UpdateVar(string Var, object e)
+        internal void UpdateVar(string Var, object Value)
         {
             using (IQueryAdapter dbClient = DuckEnvironment.GetAdapter())
             {
                 // The column name is joined into the SQL text; the values are sent as parameters.
                 dbClient.setQuery("UPDATE private_rooms SET " + Var.ToLower() + " = @value WHERE id = @roomid LIMIT 1");
-                dbClient.addParameter("value", e);
+                dbClient.addParameter("value", Value);
                 dbClient.addParameter("roomid", RoomId);
                 dbClient.runQuery();
             }
@@ -117,12 +117,12 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
         /// <summary>
         /// Same as the two-argument form; the flag is not read.
         /// </summary>
-        internal void UpdateVar(string Var, object e, bool Param)
+        internal void UpdateVar(string Var, object Value, bool Param)
         {
             using (IQueryAdapter dbClient = DuckEnvironment.GetAdapter())
             {
                 dbClient.setQuery("UPDATE private_rooms SET " + Var.ToLower() + " = @param WHERE id = @roomid LIMIT 1");
-                dbClient.addParameter("param", e);
+                dbClient.addParameter("param", Value);
                 dbClient.addParameter("roomid", RoomId);
                 dbClient.runQuery();
             }

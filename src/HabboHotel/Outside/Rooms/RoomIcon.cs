@@ -30,14 +30,14 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
             // made, with PlaceId 3 and PicId 7. Text that is not a number throws FormatException.
             if (Items.Length > 0)
             {
-                foreach (string d in Items.Split('|').ToList())
+                foreach (string Part in Items.Split('|').ToList())
                 {
-                    if (d.Length > 0)
+                    if (Part.Length > 0)
                     {
-                        string[] d2 = d.Split(',');
-                        if (d2.Length == 2)
+                        string[] Fields = Part.Split(',');
+                        if (Fields.Length == 2)
                         {
-                            this.Items.Add(new IconItem(int.Parse(d2[1]), int.Parse(d2[0])));
+                            this.Items.Add(new IconItem(int.Parse(Fields[1]), int.Parse(Fields[0])));
                         }
                     }
                 }
@@ -53,10 +53,10 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
             // text. The trailing false is always sent.
             if (Items.Count > 0)
             {
-                foreach (IconItem i in Items)
+                foreach (IconItem Item in Items)
                 {
-                    Message.AppendInt32(i.PlaceId);
-                    Message.AppendInt32(i.PicId);
+                    Message.AppendInt32(Item.PlaceId);
+                    Message.AppendInt32(Item.PicId);
                 }
             }
             Message.AppendBoolean(false);

@@ -146,23 +146,23 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
         /// </summary>
         internal List<Room> SeachRooms(string Query)
         {
-            DataTable Username = null;
-            DataTable Roomname = null;
+            DataTable ByOwner = null;
+            DataTable ByName = null;
             
             Dictionary<uint, Room> Houses = new Dictionary<uint, Room>();
 
             using (IQueryAdapter dbClient = DuckEnvironment.GetAdapter())
             {
                 dbClient.setQuery("SELECT id FROM private_rooms WHERE owner LIKE '%" + MySqlHelper.EscapeString(Query ?? "") + "%'");
-                Username = dbClient.getTable();
+                ByOwner = dbClient.getTable();
 
                 dbClient.setQuery("SELECT id FROM private_rooms WHERE name LIKE '%" + MySqlHelper.EscapeString(Query ?? "") + "%'");
-                Roomname = dbClient.getTable();
+                ByName = dbClient.getTable();
             }
 
-            if (Username != null)
+            if (ByOwner != null)
             {
-                foreach (DataRow Row in Username.Rows)
+                foreach (DataRow Row in ByOwner.Rows)
                 {
                     if (!Houses.ContainsKey((uint)Row["id"]))
                     {
@@ -171,9 +171,9 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
                 }
             }
 
-            if (Roomname != null)
+            if (ByName != null)
             {
-                foreach (DataRow Row in Roomname.Rows)
+                foreach (DataRow Row in ByName.Rows)
                 {
                     if (!Houses.ContainsKey((uint)Row["id"]))
                     {

@@ -48,7 +48,7 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
             this.MaxY = this.Lines.Count;
         }
 
-        internal void SerializeRe(ServerMessage Message)
+        internal void SerializeRelative(ServerMessage Message)
         {
             for (int y = 0; y < MaxY; y++)
             {

@@ -238,7 +238,7 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
         /// <param name="Message">The message.</param>
         internal void Whisper(RoomUser To, string Message)
         {
-            ServerMessage Whisperized = new ServerMessage((uint)25);
+            ServerMessage Whisperized = new ServerMessage(25);
             Whisperized.AppendUInt(VirtualId);
             Whisperized.AppendStringWithBreak(Message); 
             Whisperized.AppendBoolean(false);
@@ -676,7 +676,7 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
                     if (GetRoom().Effects.ContainsKey(VirtualId))
                     {
                         GetRoom().Effects.Remove(VirtualId);
-                        Effect = new ServerMessage((uint)485);
+                        Effect = new ServerMessage(485);
                         Effect.AppendUInt(VirtualId);
                         Effect.AppendInt32(-1);
                         GetRoom().BroadcastResponse(Effect);
@@ -695,7 +695,7 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
                             // checks for these same two values.
                             int EffectId = GetClient().GetHabbo().Gender.ToLower() == "m" ? 38 : 39;
                             GetRoom().Effects.Add(VirtualId, (uint)EffectId);
-                            Effect = new ServerMessage((uint)485);
+                            Effect = new ServerMessage(485);
                             Effect.AppendUInt(VirtualId);
                             Effect.AppendInt32(EffectId);
                             GetRoom().BroadcastResponse(Effect);
@@ -707,7 +707,7 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms
                         if (GetRoom().Effects.ContainsKey(VirtualId))
                         {
                             GetRoom().Effects.Remove(VirtualId);
-                            Effect = new ServerMessage((uint)485);
+                            Effect = new ServerMessage(485);
                             Effect.AppendUInt(VirtualId);
                             Effect.AppendInt32(-1);
                             GetRoom().BroadcastResponse(Effect);

@@ -29,12 +29,12 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms.Trade
         /// <summary>
         /// Counts distinct base items offered. For example, three chairs and one table give 2.
         /// </summary>
-        internal int GetAlternativeCount(UInt32 HabboId)
+        internal int GetDistinctBaseItemCount(UInt32 HabboId)
         {
-            DuckEmulator.Security.SecurityList<DuckEmulator.HabboHotel.Outside.Furniture.Furni> List = GetFurni(HabboId);
+            DuckEmulator.Security.SecurityList<DuckEmulator.HabboHotel.Outside.Furniture.Furni> Offered = GetFurni(HabboId);
             DuckEmulator.Security.SecurityList<UInt32> BaseIds = new DuckEmulator.Security.SecurityList<UInt32>();
 
-            foreach(DuckEmulator.HabboHotel.Outside.Furniture.Furni F in List)
+            foreach(DuckEmulator.HabboHotel.Outside.Furniture.Furni F in Offered)
             {
                 if (!BaseIds.Contains(F.GetBaseItem().Id))
                     BaseIds.Add(F.GetBaseItem().Id);
@@ -159,7 +159,7 @@ namespace DuckEmulator.HabboHotel.Outside.Rooms.Trade
         {
             // Once 9 distinct base items are offered, nothing more can be added or withdrawn. A
             // null item or a user outside the trade is ignored.
-            if (GetAlternativeCount(HabboId) >= 9 || Furni == null || GetFurni(HabboId) == null)
+            if (GetDistinctBaseItemCount(HabboId) >= 9 || Furni == null || GetFurni(HabboId) == null)
                 return;
 
             // Acts as a toggle: offering an item that is already listed withdraws it.
