@@ -317,9 +317,9 @@ namespace DuckEmulator.HabboHotel.Outside.Achievements
             }
         }
 
-        internal AchievementType GetType(int e)
+        internal AchievementType GetType(int TypeNumber)
         {
-            switch (e)
+            switch (TypeNumber)
             {
                 case 0:
                     {

@@ -107,9 +107,9 @@ namespace DuckEmulator.HabboHotel.Outside.Catalogue
             foreach (CataloguePage Page in this.Pages.Values.ToList())
             {
                 if (Page.ParentId == -1 && Habbo.Rank >= Page.MinRank) Page.SerializeIndex(Message, Habbo);
-                foreach (CataloguePage Page1 in this.Pages.Values.ToList())
+                foreach (CataloguePage Child in this.Pages.Values.ToList())
                 {
-                    if (Page1.ParentId == Page.PageId && Habbo.Rank >= Page1.MinRank) Page1.SerializeIndex(Message, Habbo);
+                    if (Child.ParentId == Page.PageId && Habbo.Rank >= Child.MinRank) Child.SerializeIndex(Message, Habbo);
                 }
             }
 

@@ -23,10 +23,10 @@ namespace DuckEmulator.HabboHotel.Outside.Catalogue
 
         internal ItemGenerator()
         {
-            Serialize();
+            LoadItemId();
         }
 
-        internal void Serialize()
+        internal void LoadItemId()
         {
             try
             {

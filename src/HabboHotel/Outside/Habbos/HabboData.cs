@@ -275,7 +275,7 @@ namespace DuckEmulator.HabboHotel.Outside.Habbos
             if (Credits < 0) Credits = 0;
             Credits += Amout;
 
-            ServerMessage Message = new ServerMessage((uint)6);
+            ServerMessage Message = new ServerMessage(6);
             Message.AppendStringWithBreak(Credits.ToString());
             this.Connection.SendResponse(Message);
             if (InDb) UpdateVariable("credits", Credits);
@@ -288,7 +288,7 @@ namespace DuckEmulator.HabboHotel.Outside.Habbos
             if (Pixels < 0) Pixels = 0;
             Pixels += Amout;
 
-            ServerMessage Message = new ServerMessage((uint)438);
+            ServerMessage Message = new ServerMessage(438);
             Message.AppendInt32(Pixels);
             Message.AppendInt32(Amout);
             this.Connection.SendResponse(Message);
@@ -323,14 +323,14 @@ namespace DuckEmulator.HabboHotel.Outside.Habbos
             UpdateVariable("daily_respect_pet", DailyRespectPet);
         }
 
-        internal void UpdateVariable(string Var, object e)
+        internal void UpdateVariable(string Var, object Value)
         {
             using (IQueryAdapter dbClient = DuckEnvironment.GetAdapter())
             {
                 // The column name is joined into the SQL text; only the value is sent as a
                 // parameter.
                 dbClient.setQuery("UPDATE users SET " + Var.ToLower() + " = @value WHERE id = '" + this.Id + "' LIMIT 1");
-                dbClient.addParameter("value", e);
+                dbClient.addParameter("value", Value);
                 dbClient.runQuery();
             }
         }
@@ -338,12 +338,12 @@ namespace DuckEmulator.HabboHotel.Outside.Habbos
         /// <summary>
         /// Same as the two-argument form; the flag is not read.
         /// </summary>
-        internal void UpdateVariable(string Var, object e, bool Param)
+        internal void UpdateVariable(string Var, object Value, bool Param)
         {
             using (IQueryAdapter dbClient = DuckEnvironment.GetAdapter())
             {
                 dbClient.setQuery("UPDATE users SET " + Var.ToLower() + " = @param WHERE id = '" + this.Id + "' LIMIT 1");
-                dbClient.addParameter("param", e);
+                dbClient.addParameter("param", Value);
                 dbClient.runQuery();
             }
         }
@@ -369,7 +369,7 @@ namespace DuckEmulator.HabboHotel.Outside.Habbos
             // nothing is sent.
             if (InRoom)
             {
-                ServerMessage Msg = new ServerMessage((uint)266);
+                ServerMessage Msg = new ServerMessage(266);
                 Msg.AppendUInt(GetRoomUser().VirtualId);
                 Msg.AppendStringWithBreak(Look);
                 Msg.AppendStringWithBreak(Gender.ToLower());

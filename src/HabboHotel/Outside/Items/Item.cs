@@ -43,12 +43,12 @@ namespace DuckEmulator.HabboHotel.Outside.Items
             this.InteractionModesCount = InteractionModesCount;
             // Always a new list, so VendingIds is never null even when no id parses.
             this.VendingIds = new List<int>();
-            int Id2;
-            foreach (string Id1 in VendingIds)
+            int ParsedId;
+            foreach (string IdText in VendingIds)
             {
-                if (int.TryParse(Id1, out Id2))
+                if (int.TryParse(IdText, out ParsedId))
                 {
-                    this.VendingIds.Add(Id2);
+                    this.VendingIds.Add(ParsedId);
                 }
             }
         }

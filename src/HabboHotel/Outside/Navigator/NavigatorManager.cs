@@ -153,13 +153,13 @@ namespace DuckEmulator.HabboHotel.Outside.Navigator
 
         internal ServerMessage SerializeFavoriteRooms(HabboData Habbo)
         {
-            List<Room> OwnRooms = DuckEnvironment.RoomManager.GetFavoriteRooms(Habbo);
+            List<Room> FavoriteRooms = DuckEnvironment.RoomManager.GetFavoriteRooms(Habbo);
 
             ServerMessage Response = new ServerMessage(451);
             Response.AppendInt32(6);
             Response.AppendStringWithBreak("");
-            Response.AppendInt32(OwnRooms.Count);
-            foreach (Room Room in OwnRooms)
+            Response.AppendInt32(FavoriteRooms.Count);
+            foreach (Room Room in FavoriteRooms)
             {
                 Room.SerializeNavigator(Response, false);
             }
@@ -168,13 +168,13 @@ namespace DuckEmulator.HabboHotel.Outside.Navigator
         }
         internal ServerMessage SerializeLastVisited(HabboData Habbo)
         {
-            List<Room> OwnRooms = DuckEnvironment.RoomManager.GetLastVisted(Habbo);
+            List<Room> LastVisitedRooms = DuckEnvironment.RoomManager.GetLastVisted(Habbo);
 
             ServerMessage Response = new ServerMessage(451);
             Response.AppendInt32(7);
             Response.AppendStringWithBreak("");
-            Response.AppendInt32(OwnRooms.Count);
-            foreach (Room Room in OwnRooms)
+            Response.AppendInt32(LastVisitedRooms.Count);
+            foreach (Room Room in LastVisitedRooms)
             {
                 Room.SerializeNavigator(Response, false);
             }
@@ -252,12 +252,12 @@ namespace DuckEmulator.HabboHotel.Outside.Navigator
 
         internal ServerMessage SerializeEvents(int Category)
         {
-            List<Room> WhereFriends = DuckEnvironment.RoomManager.GetEvents(Category);
+            List<Room> EventRooms = DuckEnvironment.RoomManager.GetEvents(Category);
             ServerMessage Response = new ServerMessage(451);
             Response.AppendInt32(12);
             Response.AppendStringWithBreak(Category.ToString());
-            Response.AppendInt32(WhereFriends.Count);
-            foreach (Room Room in WhereFriends)
+            Response.AppendInt32(EventRooms.Count);
+            foreach (Room Room in EventRooms)
             {
                 Room.SerializeNavigator(Response, true);
             }

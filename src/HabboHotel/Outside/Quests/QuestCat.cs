@@ -24,16 +24,16 @@ namespace DuckEmulator.HabboHotel.Outside.Quests
         /// </summary>
         internal void Serialize(ServerMessage Message, HabboData Habbo)
         {
-            List<Quest> Stack = DuckEnvironment.QuestManager.GetQuestsForCat(this.Id);
+            List<Quest> Quests = DuckEnvironment.QuestManager.GetQuestsForCat(this.Id);
             int Completed = DuckEnvironment.QuestManager.CompletedQuestCount(this.Id, Habbo);
 
             Message.AppendStringWithBreak(this.Type.ToLower());//Category name
             Message.AppendInt32(Completed);//Quests completed
-            Message.AppendInt32(Stack.Count);//Quests in cat
+            Message.AppendInt32(Quests.Count);//Quests in cat
 
-            if (Completed < Stack.Count)
+            if (Completed < Quests.Count)
             {
-                Quest InProgess = Stack[Completed];
+                Quest InProgess = Quests[Completed];
                 Message.AppendInt32((int)InProgess.Reward);
                 // Progress is sent only when this quest is the user's active one; otherwise it
                 // shows 0.

@@ -27,21 +27,21 @@ namespace DuckEmulator.HabboHotel.Outside.Habbos.HabStructure
         /// </summary>
         internal List<Badge> GetEquiped()
         {
-            List<Badge> Stack = new List<Badge>();
+            List<Badge> Equipped = new List<Badge>();
             foreach (Badge bd in this.Badges)
             {
                 if (bd.SlotId > 0)
                 {
-                    Stack.Add(bd);
+                    Equipped.Add(bd);
                 }
             }
-            return Stack.ToList();
+            return Equipped.ToList();
         }
 
-        internal void UpdateBadge(string Badge, int SlotId)
+        internal void UpdateBadge(string BadgeCode, int SlotId)
         {
-            Badge B = GetBadge(Badge);
-            if (B == null)
+            Badge Badge = GetBadge(BadgeCode);
+            if (Badge == null)
                 return;
 
             // Slots outside 0..5 are stored as 0, so a bad slot unequips the badge instead of
@@ -49,11 +49,11 @@ namespace DuckEmulator.HabboHotel.Outside.Habbos.HabStructure
             if (SlotId < 0 || SlotId > 5)
                 SlotId = 0;
 
-            B.SlotId = SlotId;
+            Badge.SlotId = SlotId;
             // The in-memory slot is set before the query runs, so a failed update leaves memory
             // and database out of step.
             using (IQueryAdapter Adapter = DuckEnvironment.GetAdapter())
-                Adapter.runFastQuery("UPDATE user_badges SET slot = '" + B.SlotId + "' WHERE user_id = '" + Habbo.Id + "' AND badgecode = '" + EscapeValue(B.BadgeCode) + "' LIMIT 1");
+                Adapter.runFastQuery("UPDATE user_badges SET slot = '" + Badge.SlotId + "' WHERE user_id = '" + Habbo.Id + "' AND badgecode = '" + EscapeValue(Badge.BadgeCode) + "' LIMIT 1");
         }
 
         internal void EditBadge(string BadgeCode, string NewBadgeCode)

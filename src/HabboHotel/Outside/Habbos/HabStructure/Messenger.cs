@@ -102,37 +102,37 @@ namespace DuckEmulator.HabboHotel.Outside.Habbos.HabStructure
 
         internal ServerMessage SerializeBuddies()
         {
-            ServerMessage Buddy = new ServerMessage(12);
+            ServerMessage Message = new ServerMessage(12);
             // The client reads these fixed numbers before the friend count, so they have to stay
             // in this order.
-            Buddy.AppendInt32(300);
-            Buddy.AppendInt32(300);
-            Buddy.AppendInt32(800);
-            Buddy.AppendInt32(1100);
-            Buddy.AppendBoolean(false);
-            Buddy.AppendInt32(Buddies.Count);
-            foreach (var Buddy2 in Buddies.Values.ToList())
+            Message.AppendInt32(300);
+            Message.AppendInt32(300);
+            Message.AppendInt32(800);
+            Message.AppendInt32(1100);
+            Message.AppendBoolean(false);
+            Message.AppendInt32(Buddies.Count);
+            foreach (var Buddy in Buddies.Values.ToList())
             {
-                Buddy2.SerializeFriend(Buddy);
+                Buddy.SerializeFriend(Message);
             }
 
-            Buddy.AppendInt32(100);
+            Message.AppendInt32(100);
 
-            return Buddy;
+            return Message;
         }
 
         internal ServerMessage SerializeRequests()
         {
-            ServerMessage RequestsL = new ServerMessage(314);
-            RequestsL.AppendBoolean(true);
-            RequestsL.AppendInt32(Requests.Count);
+            ServerMessage Message = new ServerMessage(314);
+            Message.AppendBoolean(true);
+            Message.AppendInt32(Requests.Count);
 
             foreach (Request Request in Requests.Values.ToList())
             {
-                Request.Serialize(RequestsL);
+                Request.Serialize(Message);
             }
 
-            return RequestsL;
+            return Message;
         }
 
         internal void OnLogin(bool Login)
@@ -149,7 +149,7 @@ namespace DuckEmulator.HabboHotel.Outside.Habbos.HabStructure
             }
         }
 
-        internal void BroadcastAchievement(string Data1, bool Achievement)
+        internal void BroadcastAchievement(string Text, bool Achievement)
         {
             ServerMessage Message;
             foreach (Buddy Buddy in Buddies.Values.ToList())
@@ -159,7 +159,7 @@ namespace DuckEmulator.HabboHotel.Outside.Habbos.HabStructure
                     Message = new ServerMessage(833);
                     Message.AppendStringWithBreak(this.Habbo.Id.ToString());
                     Message.AppendBoolean(Achievement);
-                    Message.AppendStringWithBreak(Data1);
+                    Message.AppendStringWithBreak(Text);
                     Buddy.SendResponse(Message);
                 }
             }
@@ -376,10 +376,10 @@ namespace DuckEmulator.HabboHotel.Outside.Habbos.HabStructure
             if (Request == null)
                 return;
 
-            ServerMessage Requests = new ServerMessage(132);
-            Request.Serialize(Requests);
+            ServerMessage Message = new ServerMessage(132);
+            Request.Serialize(Message);
 
-            Habbo.SendResponse(Requests);
+            Habbo.SendResponse(Message);
         }
 
         internal void DenyUser(uint Id)
