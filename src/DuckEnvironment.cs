@@ -386,10 +386,10 @@ namespace DuckEmulator
         }
 
         /// <summary>
-        /// Gets the XML proxy.
+        /// Gets the cross-domain policy.
         /// </summary>
         /// <returns>System.String.</returns>
-        internal static string GetXMLProxy()
+        internal static string GetCrossDomainPolicy()
         {
             // The policy string ends in a NUL character, which terminates the reply on the socket.
             // It allows any domain on ports 1 to 31111.
@@ -417,7 +417,7 @@ namespace DuckEmulator
             Out.AppendLine("Achievements: " + DuckEnvironment.AchievementManager.Achievements.Count);
             // Minutes left until a 5-minute cycle ends. If LastUpdated is 2 minutes old, this
             // prints 3. The value goes negative once the update is overdue.
-            Out.AppendLine("Pixels refill in: " + (5 - (DateTime.Now - DuckEnvironment.PixelManager.LastUpdated).TotalMinutes) + " mins.");
+            Out.AppendLine("Pixels refill in: " + (PixelManager.REFILL_MINUTES - (DateTime.Now - DuckEnvironment.PixelManager.LastUpdated).TotalMinutes) + " mins.");
 
             Out.AppendLine("Items: " + DuckEnvironment.ItemManager.Items.Count);
             Out.AppendLine("Public rooms: " + NavigatorManager.PublicRooms.Count);
@@ -464,7 +464,7 @@ namespace DuckEmulator
         /// <summary>
         /// Gets the adapter.
         /// </summary>
-        /// <returns>Returns the IQueryReactor for use with the Database.</returns>
+        /// <returns>Returns an IQueryAdapter for use with the Database.</returns>
         internal static IQueryAdapter GetAdapter()
         {
             // Each call hands out an adapter from DatabaseManager, so it throws before the

@@ -70,13 +70,13 @@ namespace DuckEmulator.Security
             }
         }
 
-        public void Add(TKey Item, TValue Value)
+        public void Add(TKey Key, TValue Value)
         {
             using (_lock.WriteLock())
             {
                 // A duplicate key throws ArgumentException from the inner dictionary, and the
                 // using block still releases the lock.
-                _inner.Add(Item, Value);
+                _inner.Add(Key, Value);
             }
         }
 
@@ -84,21 +84,21 @@ namespace DuckEmulator.Security
         /// A missing key is ignored silently. The interface Remove below returns whether anything
         /// was removed.
         /// </summary>
-        public void Remove(TKey Item)
+        public void Remove(TKey Key)
         {
             using (_lock.WriteLock())
             {
 
-                _inner.Remove(Item);
+                _inner.Remove(Key);
                 
             }
         }
 
-        public bool ContainsKey(TKey Item)
+        public bool ContainsKey(TKey Key)
         {
             using (_lock.ReadLock())
             {
-                return _inner.ContainsKey(Item);
+                return _inner.ContainsKey(Key);
             }
         }
 
@@ -136,14 +136,14 @@ namespace DuckEmulator.Security
             }
         }
 
-        public TValue this[TKey Item]
+        public TValue this[TKey Key]
         {
             get
             {
                 using (_lock.ReadLock())
                 {
                     // A missing key throws KeyNotFoundException. TryGetValue avoids the throw.
-                    return _inner[Item];
+                    return _inner[Key];
                 }
             }
             set
@@ -151,7 +151,7 @@ namespace DuckEmulator.Security
                 using (_lock.WriteLock())
                 {
                     // Unlike Add, the setter adds a new key or overwrites an existing value.
-                    _inner[Item] = value;
+                    _inner[Key] = value;
                 }
             }
         }

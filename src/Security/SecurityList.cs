@@ -12,24 +12,24 @@ namespace DuckEmulator.Security
     /// List wrapper whose members each take a ReaderWriterLockSlim: reads share the lock, writes
     /// are exclusive. Compound steps such as Contains then Add are not atomic across calls.
     /// </summary>
-    public sealed class SecurityList<TKey> : IList<TKey>
+    public sealed class SecurityList<T> : IList<T>
     {
         public SecurityList()
         {
-            _inner = new List<TKey>();
+            _inner = new List<T>();
         }
 
         public SecurityList(int capacity)
         {
-            _inner = new List<TKey>(capacity);
+            _inner = new List<T>(capacity);
         }
 
-        public SecurityList(SecurityList<TKey> original)
+        public SecurityList(SecurityList<T> original)
         {
             // Copies the other list under that list's read lock, so its count and items agree.
             using (original._lock.ReadLock())
             {
-                _inner = new List<TKey>(original._inner);
+                _inner = new List<T>(original._inner);
             }
         }
 
@@ -58,7 +58,7 @@ namespace DuckEmulator.Security
             get { return false; }
         }
 
-        public TKey this[int index]
+        public T this[int index]
         {
             get
             {
@@ -76,7 +76,7 @@ namespace DuckEmulator.Security
             }
         }
 
-        IEnumerator<TKey> IEnumerable<TKey>.GetEnumerator()
+        IEnumerator<T> IEnumerable<T>.GetEnumerator()
         {
             // Returns an enumerator over a copy made under the read lock, so later changes never
             // invalidate a running foreach.
@@ -84,11 +84,11 @@ namespace DuckEmulator.Security
             {
                 // optimization, we use a clone of the original enumerator
                 // That way we don't need to retake the lock for each item unlocking just after the enumerator created
-                return new List<TKey>(_inner).GetEnumerator();
+                return new List<T>(_inner).GetEnumerator();
             }
         }
 
-        public void Add(TKey item)
+        public void Add(T item)
         {
             using (_lock.WriteLock())
             {
@@ -104,7 +104,7 @@ namespace DuckEmulator.Security
             }
         }
 
-        public bool Contains(TKey item)
+        public bool Contains(T item)
         {
             using (_lock.ReadLock())
             {
@@ -112,7 +112,7 @@ namespace DuckEmulator.Security
             }
         }
 
-        public void CopyTo(TKey[] array, int arrayIndex)
+        public void CopyTo(T[] array, int arrayIndex)
         {
             using (_lock.ReadLock())
             {
@@ -120,7 +120,7 @@ namespace DuckEmulator.Security
             }
         }
 
-        public bool Remove(TKey item)
+        public bool Remove(T item)
         {
             using (_lock.WriteLock())
             {
@@ -139,11 +139,11 @@ namespace DuckEmulator.Security
             {
                 // optimization, we use a clone of the original enumerator
                 // That way we don't need to retake the lock for each item unlocking just after the enumerator created
-                return new List<TKey>(_inner).GetEnumerator();
+                return new List<T>(_inner).GetEnumerator();
             }
         }
 
-        public int IndexOf(TKey item)
+        public int IndexOf(T item)
         {
             using (_lock.ReadLock())
             {
@@ -151,7 +151,7 @@ namespace DuckEmulator.Security
             }
         }
 
-        public void Insert(int index, TKey item)
+        public void Insert(int index, T item)
         {
             using (_lock.WriteLock())
             {
@@ -167,43 +167,43 @@ namespace DuckEmulator.Security
             }
         }
 
-        public ReadOnlyCollection<TKey> AsReadOnly()
+        public ReadOnlyCollection<T> AsReadOnly()
         {
             using (_lock.ReadLock())
             {
                 // The wrapper reads through this list live rather than holding a copy, so later
                 // changes show through it.
-                return new ReadOnlyCollection<TKey>(this);
+                return new ReadOnlyCollection<T>(this);
             }
         }
 
-        public void ForEach(Action<TKey> action)
+        public void ForEach(Action<T> action)
         {
             // WriteLock used cause operation is unknown
             using (_lock.WriteLock())
             {
-                foreach (var ok in _inner)
+                foreach (var item in _inner)
                 {
-                    action(ok);
+                    action(item);
                 }
             }
         }
 
-        public bool Exists(Predicate<TKey> match)
+        public bool Exists(Predicate<T> match)
         {
             // The predicate runs under the read lock, so it must not write to this list.
             using (_lock.ReadLock())
             {
-                foreach (var ok in _inner)
+                foreach (var item in _inner)
                 {
-                    if (match(ok)) return true;
+                    if (match(item)) return true;
                 }
             }
             return false;
         }
 
         #region Fields
-        private readonly List<TKey> _inner;
+        private readonly List<T> _inner;
         private readonly ReaderWriterLockSlim _lock = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
         #endregion
     }

@@ -29,17 +29,17 @@ namespace DuckEmulator.Security
             this.fTask                  = null;
         }
 
-        internal SecurityThread(Action A)
+        internal SecurityThread(Action Action)
         {
-            this.Parse(A, TaskCreationOptions.None);
+            this.Fill(Action, TaskCreationOptions.None);
         }
 
-        internal SecurityThread(Action A, TaskCreationOptions E)
+        internal SecurityThread(Action Action, TaskCreationOptions Options)
         {
-            this.Parse(A, E);
+            this.Fill(Action, Options);
         }
 
-        internal void Parse(Action Action, TaskCreationOptions Opt)
+        internal void Fill(Action Action, TaskCreationOptions Opt)
         {
             this.fState                 = ThreadState.Filled;
             // The task is built but not started, so Release decides whether to start it or run it
@@ -131,7 +131,7 @@ namespace DuckEmulator.Security
         /// </summary>
         internal void Optimize()
         {
-            GC.Collect(Serialize(), GCCollectionMode.Optimized);
+            GC.Collect(GetGeneration(), GCCollectionMode.Optimized);
         }
 
         /// <summary>
@@ -139,7 +139,7 @@ namespace DuckEmulator.Security
         /// </summary>
         internal void Restore()
         {
-            GC.Collect(Serialize(), GCCollectionMode.Default);
+            GC.Collect(GetGeneration(), GCCollectionMode.Default);
         }
 
         /// <summary>
@@ -147,14 +147,14 @@ namespace DuckEmulator.Security
         /// </summary>
         internal void Force()
         {
-            GC.Collect(Serialize(), GCCollectionMode.Forced);
+            GC.Collect(GetGeneration(), GCCollectionMode.Forced);
         }
 
         /// <summary>
         /// Returns the GC generation of the held task, used as the highest generation to collect.
         /// For example, generation 1 collects generations 0 and 1.
         /// </summary>
-        private int Serialize()
+        private int GetGeneration()
         {
             return GC.GetGeneration(this.fTask);
         }

@@ -11,7 +11,7 @@ namespace DuckEmulator.Security
     {
         internal SecurityTimer(int Milliseconds, Action Action)
         {
-            this.Parse(() =>
+            this.Fill(() =>
             {
                 while (this.GetState() != ThreadState.Disposed)
                 {

@@ -16,7 +16,7 @@ namespace DuckEmulator.Tests
             using (TestClient Client = new TestClient())
             {
                 Client.SendRaw(Encoding.ASCII.GetBytes("<policy-file-request/>\0"));
-                Assert.Equal(DuckEnvironment.GetXMLProxy(), Client.ReadRaw(1000));
+                Assert.Equal(DuckEnvironment.GetCrossDomainPolicy(), Client.ReadRaw(1000));
             }
         }
 

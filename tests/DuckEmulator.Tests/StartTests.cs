@@ -23,7 +23,7 @@ namespace DuckEmulator.Tests
             // (a closing connection still reads it).
             RemoteSocket Earlier = DuckEnvironment.RemoteSocket;
             if (Earlier != null)
-                Assert.True(SpinWait.SpinUntil(() => Earlier.SerializeConnections().Count == 0, 3000));
+                Assert.True(SpinWait.SpinUntil(() => Earlier.GetConnections().Count == 0, 3000));
             DuckEnvironment.RemoteSocket = null;
         }
 

@@ -15,7 +15,7 @@ namespace DuckEmulator.HabboHotel.Inside.NET
 
         private Socket fSocket;
         private int fId;
-        private SecurityDictionary<int, RemoveConnection> RemoteConnections;
+        private SecurityDictionary<int, RemoteConnection> RemoteConnections;
         private EndPoint fEndPoint;
         private AsyncCallback fAsync;
 
@@ -36,7 +36,7 @@ namespace DuckEmulator.HabboHotel.Inside.NET
                 return;
             }
 
-            this.fAsync = new AsyncCallback(Interval);
+            this.fAsync = new AsyncCallback(Invoke);
 
             this.fSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
@@ -45,7 +45,7 @@ namespace DuckEmulator.HabboHotel.Inside.NET
             fSocket.Bind(fEndPoint);
             fSocket.Listen(BACKLOG_COUNT);
 
-            this.RemoteConnections = new SecurityDictionary<int, RemoveConnection>();
+            this.RemoteConnections = new SecurityDictionary<int, RemoteConnection>();
 
             if (!TryAccept())
             {
@@ -81,7 +81,7 @@ namespace DuckEmulator.HabboHotel.Inside.NET
 
         #endregion
 
-        private void Interval(IAsyncResult Result)
+        private void Invoke(IAsyncResult Result)
         {
             if (Result == null)
             {
@@ -101,12 +101,12 @@ namespace DuckEmulator.HabboHotel.Inside.NET
 
             if (Accepted && ValidConnection(Sock))
             {
-                int fRandId = GenerateId();
+                int ConnectionId = GenerateId();
 
-                RemoveConnection Remote = new RemoveConnection(fRandId, Sock);
-                RemoteConnections.Add(fRandId, Remote);
+                RemoteConnection Remote = new RemoteConnection(ConnectionId, Sock);
+                RemoteConnections.Add(ConnectionId, Remote);
 
-                RemoteConnections[fRandId].Receive();
+                RemoteConnections[ConnectionId].Receive();
             }
             else if (Sock != null)
             {
@@ -121,7 +121,7 @@ namespace DuckEmulator.HabboHotel.Inside.NET
             return Socket.RemoteEndPoint.ToString().Split(':')[0] == fAllowedIp;
         }
 
-        internal SecurityDictionary<int, RemoveConnection> SerializeConnections()
+        internal SecurityDictionary<int, RemoteConnection> GetConnections()
         {
             return RemoteConnections;
         }
@@ -142,7 +142,7 @@ namespace DuckEmulator.HabboHotel.Inside.NET
         }
     }
 
-    class RemoveConnection
+    class RemoteConnection
     {
         private readonly int fId;
 
@@ -155,7 +155,7 @@ namespace DuckEmulator.HabboHotel.Inside.NET
 
         private byte[] BUFFER = new byte[1024];
 
-        internal RemoveConnection(int Id, Socket Sock)
+        internal RemoteConnection(int Id, Socket Sock)
         {
             this.fId = Id;
             this.fSocket = Sock;
@@ -234,10 +234,9 @@ namespace DuckEmulator.HabboHotel.Inside.NET
 
         private void InteractSend(IAsyncResult Result)
         {
-            ushort Bits = 0;
             try
             {
-                Bits = (ushort)fSocket.EndSend(Result);
+                fSocket.EndSend(Result);
             }
             catch
             {
@@ -259,7 +258,7 @@ namespace DuckEmulator.HabboHotel.Inside.NET
             string Command = Parse[0];
 
             List<string> Arguments = Parse.ToList<string>();
-            bool Removed = Arguments.Remove(Parse[0]);
+            Arguments.Remove(Parse[0]);
 
             short Code;
             if (!short.TryParse(Command, out Code))
@@ -293,9 +292,9 @@ namespace DuckEmulator.HabboHotel.Inside.NET
 
         private void Close()
         {
-            if (DuckEnvironment.RemoteSocket.SerializeConnections().ContainsKey(fId))
+            if (DuckEnvironment.RemoteSocket.GetConnections().ContainsKey(fId))
             {
-                DuckEnvironment.RemoteSocket.SerializeConnections().Remove(fId);
+                DuckEnvironment.RemoteSocket.GetConnections().Remove(fId);
             }
 
             fAsyncRecv = null;

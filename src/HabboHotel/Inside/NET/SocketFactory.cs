@@ -66,10 +66,10 @@ namespace DuckEmulator.HabboHotel.Inside.NET
             }
             // Every accepted connection takes the next id. The uint counter wraps to 0 after
             // 4294967295.
-            uint p = Pointer++;
+            uint Id = Pointer++;
             DuckEnvironment.WriteLine("Accepted Connection: " + Sock.RemoteEndPoint, ConsoleColor.DarkGreen);
-            Sockets.Add(p, new SocketConnection(p, Sock));
-            Sockets[p].Start();
+            Sockets.Add(Id, new SocketConnection(Id, Sock));
+            Sockets[Id].Start();
         }
 
         /// <summary>
@@ -89,20 +89,20 @@ namespace DuckEmulator.HabboHotel.Inside.NET
         {
             if (GetConnection(Id) == null)
                 return;
-            SocketConnection Socket = GetConnection(Id);
+            SocketConnection Connection = GetConnection(Id);
             Sockets.Remove(Id);
 
-            if (Socket != null && Socket.GetSocket() != null)
+            if (Connection != null && Connection.GetSocket() != null)
             {
-                DuckEnvironment.WriteLine("Disposed Connection: " + Socket.GetSocket().RemoteEndPoint, ConsoleColor.DarkGreen);
+                DuckEnvironment.WriteLine("Disposed Connection: " + Connection.GetSocket().RemoteEndPoint, ConsoleColor.DarkGreen);
             }
 
-            if (Dispose && Socket != null)
+            if (Dispose && Connection != null)
             {
-                Socket.Dispose();
+                Connection.Dispose();
             }
 
-            Socket = null;
+            Connection = null;
         }
 
         /// <summary>

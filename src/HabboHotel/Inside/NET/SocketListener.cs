@@ -169,10 +169,10 @@ namespace DuckEmulator.HabboHotel.Inside.NET
 
                     if (System.IO.File.Exists("blocked_ips.txt"))
                     {
-                        using (StreamWriter map = new StreamWriter("blocked_ips.txt", true))
+                        using (StreamWriter Writer = new StreamWriter("blocked_ips.txt", true))
                         {
-                            map.WriteLine(mSock.RemoteEndPoint.ToString().Split(':')[0]);
-                            map.Dispose();
+                            Writer.WriteLine(mSock.RemoteEndPoint.ToString().Split(':')[0]);
+                            Writer.Dispose();
                         }
                     }
                 }

@@ -35,7 +35,7 @@ namespace DuckEmulator.HabboHotel.Outside.Clients
             // The policy request is matched only when the whole buffer equals it, including the
             // trailing NUL.
             if (FlashPolicy == "<policy-file-request/>" + System.Convert.ToChar(0))
-                Connection.SendString(DuckEnvironment.GetXMLProxy());
+                Connection.SendString(DuckEnvironment.GetCrossDomainPolicy());
             else
             {
                 // A buffer made only of the byte 1 closes the session.
